@@ -1714,6 +1714,31 @@ namespace WelriNix
             return _operationState;
         }
 
+        /// <summary>
+        /// Deletes the regular files of the current server directory, keeping the running operation's state.
+        /// </summary>
+        /// <returns>The status of the running operation.</returns>
+        [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
+        private SftpOperationState DeleteServerFiles()
+        {
+            foreach (var file in _sftpClient.ListDirectory(".").Where(f => f.IsRegularFile))
+            {
+                Utilities.Trace("Executing request to delete file " + file.FullName);
+                try
+                {
+                    _sftpClient.DeleteFile(file.FullName);
+                    _operationState.ProgressInfo.AddProcessedFile(file.FullName);
+                }
+                catch (Exception ex)
+                {
+                    CompleteOperation(ex, "Failed to delete file " + file.FullName, file.FullName);
+                    _operationState.ProgressInfo.AddSkippedFile(file.FullName);
+                    break;
+                }
+            }
+            return _operationState;
+        }
+
         private static string GetShortWildCardName(string fileNames)
         {
             var pos = fileNames.LastIndexOf('/');

@@ -556,6 +556,11 @@ namespace WelriNix
             return (index < prompt.Length - 1) ? index + 1 : int.MaxValue;
         }
 
+        internal static string GetWorkingDirectory(this SftpClient client)
+        {
+            return client.WorkingDirectory;
+        }
+
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         public static CompletionStatus ExtractArchive(string archivePath, string targetFolder)
         {
