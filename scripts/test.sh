@@ -6,4 +6,4 @@ bash scripts/install.sh
 export MONO_IOMAP=all
 export ProgramData="${ProgramData:-$PWD/.programdata}"
 mkdir -p "$ProgramData"
-dotnet test Build.sln
+xvfb-run -a dotnet test Build.sln

@@ -3,6 +3,7 @@
 using System;
 using System.Windows.Forms;
 using std;
+namespace WelriNix;
 
 internal partial class Module1
 {
@@ -299,7 +300,7 @@ internal partial class Module1
         {
             // This reads the character at the same offset in Buffer as i has in String. Exactly
             // three characters are copied.
-            ch = *(sbyte*)((int)Buffer - (int)String + i);
+            ch = *(sbyte*)((nint)Buffer - (nint)String + i);
             // Characters 58 and 59 become spaces, 63 becomes '+' and 64 becomes '-'. Other
             // characters in 48..90 are kept, and everything else becomes a space.
             switch (ch - 58)
@@ -334,7 +335,7 @@ internal partial class Module1
     {
         ModuleInfo* _Ptr = *(ModuleInfo**)holder;
         if (_Ptr != null)
-            delete((int)_Ptr, 25836u);
+            delete((nint)_Ptr, 25836u);
         return;
     }
     internal static unsafe std.lu* SetModuleInfo(std.lu* holder, ModuleInfo* _Ptr)
@@ -548,7 +549,7 @@ internal partial class Module1
     {
         sbyte* _Ptr = *(sbyte**)holder;
         if (_Ptr != null)
-            delete((int)_Ptr, 24864u);
+            delete((nint)_Ptr, 24864u);
         return;
     }
     internal static unsafe void UpdateButton(uint iID, uint iFlags)
@@ -628,14 +629,14 @@ internal partial class Module1
             uint baudRateScalar;
             // The ratio of the two fields gives a scalar used for extra delay. If the divisor is
             // zero, the ratio falls back to 15, the level at which no extra time is added.
-            if (*(uint*)((int)DevicePtr + 748) != 0)
-                baudRateScalar = *(uint*)((int)DevicePtr + 744) / *(uint*)((int)DevicePtr + 748);
+            if (*(uint*)((nint)DevicePtr + 748) != 0)
+                baudRateScalar = *(uint*)((nint)DevicePtr + 744) / *(uint*)((nint)DevicePtr + 748);
             else
                 baudRateScalar = 15;
-            ushort modbusGroup = *(ushort*)((int)DevicePtr + 2028);
-            SiteStruct* siteInfo = *(SiteStruct**)((int)DevicePtr + 2720);
-            ushort modbusSlaveID = *(ushort*)((int)siteInfo + 666);
-            uint commBaud = *(uint*)((int)siteInfo + 676);
+            ushort modbusGroup = *(ushort*)((nint)DevicePtr + 2028);
+            SiteStruct* siteInfo = *(SiteStruct**)((nint)DevicePtr + 2720);
+            ushort modbusSlaveID = *(ushort*)((nint)siteInfo + 666);
+            uint commBaud = *(uint*)((nint)siteInfo + 676);
             uint @base;
             // The base rate comes from the site baud rate. Unlisted rates use 640.
             switch (commBaud)
@@ -668,7 +669,7 @@ internal partial class Module1
                     @base = 640;
                     break;
             }
-            switch (*(ushort*)((int)DevicePtr + 76))
+            switch (*(ushort*)((nint)DevicePtr + 76))
             {
                 case 6:
                 case 15:
@@ -839,7 +840,7 @@ internal partial class Module1
     {
         sbyte* _Ptr = *(sbyte**)holder;
         if (_Ptr != null)
-            delete((int)_Ptr, 65556u);
+            delete((nint)_Ptr, 65556u);
         return;
     }
     internal static int GetViewMask(int viewBy)
@@ -1046,26 +1047,26 @@ internal partial class Module1
             case 9:
             case 10:
             case 13:
-                if (tempPtr != null && *(int*)((int)tempPtr + 340) != 0)
+                if (tempPtr != null && *(int*)((nint)tempPtr + 340) != 0)
                 {
                     // The low 4 bits are masked off before matching the flash size. The delete
                     // time grows linearly with the parsed log size plus 100. Results below 1500
                     // are reported as 0, as are unlisted sizes.
-                    flashsize = *(ushort*)((int)tempPtr + 2) & 65520;
+                    flashsize = *(ushort*)((nint)tempPtr + 2) & 65520;
                     switch (flashsize)
                     {
                         case 2096:
                         case 2048:
                         case 2064:
                         case 2080:
-                            result = atoul(*(int*)((int)tempPtr + 332)) * 88u / 10240 + 100;
+                            result = atoul(*(nint*)((nint)tempPtr + 332)) * 88u / 10240 + 100;
                             break;
                         case 2176:
                         case 2192:
-                            result = atoul(*(int*)((int)tempPtr + 332)) * 8096u / 10240 + 100;
+                            result = atoul(*(nint*)((nint)tempPtr + 332)) * 8096u / 10240 + 100;
                             break;
                         case 2944:
-                            result = atoul(*(int*)((int)tempPtr + 332)) * 26u / 10240 + 100;
+                            result = atoul(*(nint*)((nint)tempPtr + 332)) * 26u / 10240 + 100;
                             break;
                     }
                     if (result >= 1500)

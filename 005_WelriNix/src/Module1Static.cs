@@ -1,4 +1,5 @@
 using System;
+namespace WelriNix;
 
 internal partial class Module1
 {
@@ -1579,15 +1580,15 @@ internal partial class Module1
                             ch = *(sbyte*)((nint)Source + position);
                             if (ch == 46)
                             {
-                                packed = (byte)(packed & 2 | 13);
+                                packed = (byte)(packed & 15 | 208);
                             }
                             else if (ch == 32)
                             {
-                                packed = (byte)(packed & 4 | 11);
+                                packed = (byte)(packed & 15 | 176);
                             }
                             else if (ch == 45)
                             {
-                                packed = (byte)(packed & 5 | 10);
+                                packed = (byte)(packed & 15 | 160);
                             }
                         }
                     }

@@ -400,7 +400,7 @@ internal unsafe partial class Module1
                     var hEditWnd = GetEditWindow(0);
                     // 194 is EM_REPLACESEL, so only the current selection is replaced; the find
                     // text is not used here.
-                    SendMessageA(hEditWnd, 194, 0, (int)szReplace);
+                    SendMessageA(hEditWnd, 194, 0, (nint)szReplace);
                 }
                 break;
             case FRT.ReplaceAll:
