@@ -114,7 +114,7 @@ namespace WelriNix
         /// <param name="name"></param>
         public void AddProcessedFile(string name)
         {
-            _processedFiles.Add(name, new ServerFile() { Name = name});
+            _processedFiles[name] = new ServerFile() { Name = name};
         }
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace WelriNix
         /// <param name="name"></param>
         public void AddProcessedFile(string name, DateTime lastModifiedUtc, long size)
         {
-            _processedFiles.Add(name, new ServerFile { Name = name, LastModifiedUtc = lastModifiedUtc, Size = size });
+            _processedFiles[name] = new ServerFile { Name = name, LastModifiedUtc = lastModifiedUtc, Size = size };
         }
         /// <summary>
         /// Adds a folder to the list of items that are known to have been skipped during processing

@@ -1122,7 +1122,8 @@ namespace WelriNix
             }
             catch (Exception ex)
             {
-                CompleteOperation(ex, "Server did not return listing of directory '" + directory + "'", directory);
+                Utilities.TraceError("Server did not return listing of directory '" + directory + "': " + ex.Message);
+                operationState.CompleteOperation(ex, directory);
                 return false;
             }
 
@@ -1766,7 +1767,7 @@ namespace WelriNix
         private SftpOperationState RestoreConnectionIfNeeded()
         {
             if (_sftpClient.IsConnected)
-                return _operationState;
+                return new SftpOperationState(CompletionStatus.Okay);
             Utilities.Trace("Reconnecting...");
             var reconnect = Connect();
             Utilities.Trace("Reconnected");

@@ -614,6 +614,30 @@ internal partial class Module1
     }
     internal static unsafe int CmdToolsTestSsh(HWND__* hwnd, ushort wCommand, ushort wNotify, HWND__* hwndCtrl)
     {
+        // Asks for the server and the account, connects, shows the connected folder or the error, then disconnects.
+        using (var dialog = new Form { Text = "Test SSH", FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false, ClientSize = new System.Drawing.Size(300, 150) })
+        {
+            var labels = new[] { "Host", "Port", "User", "Password" };
+            var fields = new TextBox[labels.Length];
+            for (var i = 0; i < labels.Length; i++)
+            {
+                dialog.Controls.Add(new Label { Text = labels[i], Location = new System.Drawing.Point(10, 13 + i * 26), Width = 70 });
+                dialog.Controls.Add(fields[i] = new TextBox { Name = labels[i], Location = new System.Drawing.Point(85, 10 + i * 26), Width = 200, UseSystemPasswordChar = i == 3 });
+            }
+            fields[1].Text = "22";
+            var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new System.Drawing.Point(130, 115) };
+            var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new System.Drawing.Point(210, 115) };
+            dialog.Controls.AddRange(new Control[] { ok, cancel });
+            dialog.AcceptButton = ok;
+            dialog.CancelButton = cancel;
+            if (dialog.ShowDialog(FromHandle<Form>(hwndMain)) != DialogResult.OK)
+                return 0;
+            var session = SshAgency.ConnectSftp(fields[0].Text, int.TryParse(fields[1].Text, out var port) ? port : 22, fields[2].Text, fields[3].Text);
+            var result = session != null ? "Connected to " + session + ", folder " + SshAgency.CurrentSftpDirectory : SshAgency.LastErrorMessage;
+            if (session != null)
+                SshAgency.DisconnectSftp(session);
+            MessageBox.Show(FromHandle<Form>(hwndMain), result, "Test SSH");
+        }
         return 0;
     }
     internal static unsafe uint GetDeviceUpgradeTime(DeviceStruct* DevicePtr, uint FileSize, int SaveRestore)
