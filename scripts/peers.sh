@@ -10,6 +10,7 @@ run=/tmp/welrinix-peers
 case "${1:-start}" in
   start)
     bash "$0" stop
+    rm -rf "$run"
     mkdir -p "$run" /run/sshd /usr/local/lib/welrinix-meter
     cp stubs/meter/meter.sh stubs/meter/meter.conf /usr/local/lib/welrinix-meter/
     id "$WELRINIX_SFTP_USER" >/dev/null 2>&1 || useradd -m -s /bin/bash "$WELRINIX_SFTP_USER"
