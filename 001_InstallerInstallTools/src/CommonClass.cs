@@ -45,18 +45,16 @@ namespace Installer.InstallTools
             // bytes.
             int indexOfSpace = value.IndexOf('\0'); // '\0' == NUL.        
 
-            // A NUL at index 0 is not matched by this test, so "\0abc" comes back unchanged.
-            if (indexOfSpace > 0)
+            // A NUL at index 0 gives an empty string.
+            if (indexOfSpace >= 0)
             {
-                // If the indexOfSpace is >0, the  \0 is not at the begin of the string.
                 return value.Substring(0, indexOfSpace);
             }
             return value;
         }
         /// <summary>
         /// Turns the literal two-character escapes "\r", "\n" and "\t" from resource text into real
-        /// control characters. Only the first kind found, checked in that order, is converted, so
-        /// text with both "\r" and "\n" keeps its literal "\n".
+        /// control characters. All three kinds are converted, in that order.
         /// </summary>
         private static string ReplaceNewlineReturnInFormatString(string inputFormatString)
         {
@@ -79,7 +77,7 @@ namespace Installer.InstallTools
                 }
                 // Drops the separator added after the last piece. For "a\rb" the pieces {"a","b"}
                 // give "a\rb\r", which is trimmed to "a\rb".
-                return finalString.Substring(0,finalString.Length-1);
+                orgInputFormatString = finalString.Substring(0,finalString.Length-1);
             }
             if (orgInputFormatString.Contains("\\n"))
             {
@@ -90,7 +88,7 @@ namespace Installer.InstallTools
                 {
                     finalString = finalString + str + "\n";
                 }
-                return finalString.Substring(0, finalString.Length - 1);
+                orgInputFormatString = finalString.Substring(0, finalString.Length - 1);
             }
             if (orgInputFormatString.Contains("\\t"))
             {
@@ -163,13 +161,13 @@ namespace Installer.InstallTools
             strName = RemoveWhiteSpace(strName);
             // Throws if the resource manager is null. A missing name makes GetString return null,
             // which passes through to give an empty string.
-            if (GeneralStrings.ResourceManager == null)
+            if (InstResources.ResourceStrings.ResourceManager == null)
             {
                 throw new Exception("GeneralStrings.ResourceManager is null object");
             }
             try
             {
-                return ReplaceNewlineReturnInFormatString(GeneralStrings.ResourceManager.GetString(strName));
+                return ReplaceNewlineReturnInFormatString(InstResources.ResourceStrings.ResourceManager.GetString(strName));
             }
             catch (MissingManifestResourceException Mex)
             {
@@ -183,7 +181,7 @@ namespace Installer.InstallTools
             
             try
             {
-                return ReplaceNewlineReturnInFormatString(InstallShieldDialogs.ResourceManager.GetString(strName));
+                return ReplaceNewlineReturnInFormatString(InstResources.ResourceStrings.ResourceManager.GetString(strName));
             }
             catch (ArgumentNullException AEX)
             {
@@ -201,7 +199,7 @@ namespace Installer.InstallTools
             
             try
             {
-                return ReplaceNewlineReturnInFormatString(InstallerErrors.ResourceManager.GetString(strName));
+                return ReplaceNewlineReturnInFormatString(InstResources.ResourceStrings.ResourceManager.GetString(strName));
             }
             catch (ArgumentNullException AEX)
             {

@@ -95,9 +95,9 @@ namespace Installer.InstallTools
                                 SetupLog.Write("Check for higher versions");
                                 try
                                 {
-                                    // CompareTo compares the subkey name and the entry as strings,
-                                    // character by character, not as numbers.
-                                    int compare = s.CompareTo(v);
+                                    // Compared as versions, so "10.0" is higher than "9.0"; a name that is
+                                    // no version is logged and skipped.
+                                    int compare = new Version(s).CompareTo(new Version(v));
                                     if (compare == 0)
                                     {
                                         SetupLog.Write("Match found:" + s);
@@ -110,7 +110,7 @@ namespace Installer.InstallTools
                                     }
                                     else
                                     {
-                                        return false;
+                                        continue;
                                     }
                                 }
                                 catch (Exception ex)
@@ -714,7 +714,7 @@ namespace Installer.InstallTools
                 string newString = (1000000 + (BitConverter.ToUInt32(randomBytes, 0) % 8999999)).ToString();
                 
                 success = SetConfigValue(filePath, fileName, "Entry", "SSOEncryptionKey", newString);
-                success = SetConfigAddElementValue(filePath1, fileName1, "key", "SSOEncryptionKey", "value", newString);
+                success &= SetConfigAddElementValue(filePath1, fileName1, "key", "SSOEncryptionKey", "value", newString);
             }
             catch (Exception ex)
             {
