@@ -1,11 +1,7 @@
 #!/usr/bin/env bash
 # Builds and starts the WelriNix program; on a machine without a display it runs under Xvfb.
 set -euo pipefail
-cd "$(dirname "$0")/.."
-bash scripts/install.sh
-export MONO_IOMAP=all
-export ProgramData="${ProgramData:-$PWD/.programdata}"
-mkdir -p "$ProgramData"
+. "$(dirname "$0")/env.sh"
 dotnet build 004_WelriNix/WelriNix.csproj
 if [ -n "${DISPLAY:-}" ]; then
   exec mono 004_WelriNix/bin/Debug/net48/WelriNix.exe
