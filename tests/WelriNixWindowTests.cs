@@ -108,21 +108,11 @@ namespace Tests
                 Assert.True(buttons.Single(b => b.Text == new[] { "Both", "Sites", "Groups" }[viewBy]).Checked);
                 Assert.True(buttons.Single(b => b.Text == new[] { "Setup", "Data" }[viewType]).Checked);
                 Assert.Equal(2, buttons.Count(b => b.Checked));
-                Assert.Equal(tree, string.Join(",", Flatten(Tree.Nodes).Select(n => n.Name)));
+                Assert.Equal(tree, string.Join(",", Module1.AllNodes(Tree.Nodes).Select(n => n.Name)));
                 Assert.Equal(id == 40206, other.IsDisposed);
             });
             Assert.Contains("ViewBy=" + viewBy + "\r\nViewType=" + viewType, File.ReadAllText(Module1.IniFile));
             CloseChildren();
-        }
-
-        static IEnumerable<TreeNode> Flatten(TreeNodeCollection nodes)
-        {
-            foreach (TreeNode node in nodes)
-            {
-                yield return node;
-                foreach (var child in Flatten(node.Nodes))
-                    yield return child;
-            }
         }
 
         [Fact]
@@ -464,7 +454,7 @@ namespace Tests
                 Assert.True(Module1.TreeView_GetTopItem(Module1.hwndTreeCtrl, (_TREEITEM*)Module1.HandleOf(Tree.Nodes[0].Nodes[1])) == pc);
                 Module1.SecurityLevel = 1;
                 Module1.UpdateAllRights(Module1.hwndTreeCtrl, pc);
-                Assert.All(Flatten(Tree.Nodes[0].Nodes).Append(Tree.Nodes[0]), n => Assert.Equal(SystemColors.GrayText, n.ForeColor));
+                Assert.All(Module1.AllNodes(Tree.Nodes[0].Nodes).Append(Tree.Nodes[0]), n => Assert.Equal(SystemColors.GrayText, n.ForeColor));
                 Assert.NotEqual(SystemColors.GrayText, Tree.Nodes[1].ForeColor);
                 Module1.SecurityLevel = 0;
             });

@@ -159,7 +159,7 @@ internal unsafe partial class Module1
         UpdateListView();
     }
 
-    static System.Collections.Generic.IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)
+    internal static System.Collections.Generic.IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)
     {
         foreach (TreeNode node in nodes)
         {
