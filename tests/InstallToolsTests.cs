@@ -364,6 +364,8 @@ namespace Tests
             Assert.Equal((false, true, true), (_config.FailIfValueIsTrue("TRUE"), _config.FailIfValueIsTrue("false"), _config.FailIfValueIsTrue("yes")));
             Assert.False(_config.ValidateProductKey("12-34-370-abc-1234"));
             Assert.False(_config.ValidateProductKey("12-34-372-ABC-1234"));
+            Assert.False(_config.ValidateProductKey("X12-34-370-ABC-1234"));
+            Assert.False(_config.ValidateProductKey("12345-34-370-ABC-1234"));
             Assert.False(_config.ValidateProductKey(null));
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -86,13 +87,14 @@ namespace Tests
         }
 
         /// <summary>Runs an asynchronous operation and waits for its completion callback; returns it with the progress seen.</summary>
-        static (SftpOperationState Started, SftpOperationState Completed, List<int> Progress) Run(
+        /// <remarks>Progress callbacks come on pool threads, in any order, and may still come after the completion callback.</remarks>
+        static (SftpOperationState Started, SftpOperationState Completed, ConcurrentQueue<int> Progress) Run(
             Func<SftpProgressCallback, SftpCompletionCallback, SftpOperationState> start)
         {
             var done = new ManualResetEventSlim();
-            var progress = new List<int>();
+            var progress = new ConcurrentQueue<int>();
             SftpOperationState completed = null;
-            var started = start(p => progress.Add(p.PercentTotal), s =>
+            var started = start(p => progress.Enqueue(p.PercentTotal), s =>
             {
                 completed = s;
                 done.Set();
@@ -100,6 +102,16 @@ namespace Tests
             if (started.Operation != SftpOperation.None)
                 Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "no completion callback");
             return (started, completed, progress);
+        }
+
+        /// <summary>Waits, up to a bounded time, for the 100 % progress callback of an operation that <see cref="Run"/> ran.</summary>
+        static bool Reaches100(ConcurrentQueue<int> progress) => SpinWait.SpinUntil(() => progress.Contains(100), TimeSpan.FromSeconds(10));
+
+        /// <summary>Asserts that LastErrorCode and LastErrorMessage give the status of the state that a call returned.</summary>
+        static SftpOperationState ReportedAsLastError(SftpOperationState state)
+        {
+            Assert.Equal((state.CompletionStatus, state.CompletionMessage), (SshAgency.LastErrorCode, SshAgency.LastErrorMessage));
+            return state;
         }
 
         [Fact]
@@ -142,8 +154,8 @@ namespace Tests
 
             Assert.True(SshAgency.ChangeDirectory(_remote + "/sub"));
             Assert.Equal(_remote + "/sub", SshAgency.CurrentSftpDirectory);
+            Assert.Equal(CompletionStatus.ErrorSshPathNotFound, ReportedAsLastError(SshAgency.ListDirectory(_remote + "/none", false)).CompletionStatus);
             Assert.False(SshAgency.ChangeDirectory(_remote + "/none"));
-            Assert.Equal(CompletionStatus.ErrorSshPathNotFound, SshAgency.ListDirectory(_remote + "/none", false).CompletionStatus);
         }
 
         [Fact]
@@ -154,7 +166,7 @@ namespace Tests
             var state = SshAgency.DownloadFile("a.txt", _local);
             Assert.True(state.IsOkay);
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(_local, "a.txt")));
-            Assert.Equal(CompletionStatus.ErrorSshPathNotFound, SshAgency.DownloadFile("none.txt", _local).CompletionStatus);
+            Assert.Equal(CompletionStatus.ErrorSshPathNotFound, ReportedAsLastError(SshAgency.DownloadFile("none.txt", _local)).CompletionStatus);
             Assert.False(File.Exists(Path.Combine(_local, "none.txt")));
         }
 
@@ -166,18 +178,18 @@ namespace Tests
             Connect();
             var upload = Run((p, c) => SshAgency.StartUploadFile(source, _remote, p, c));
             Assert.True(upload.Started.IsOkay && upload.Completed.IsOkay);
-            Assert.Equal(100, upload.Progress.Last());
+            Assert.True(Reaches100(upload.Progress));
             Assert.Equal(CompletionStatus.Okay, SshAgency.LastErrorCode);
             Assert.Equal(content, Remote(c => c.ReadAllText(_remote + "/up.txt")));
 
             var drop = Path.Combine(_local, "drop");
             var download = Run((p, c) => SshAgency.StartDownloadFile("up.txt", drop, content.Length, p, c));
             Assert.True(download.Completed.IsOkay);
-            Assert.Equal(100, download.Progress.Last());
+            Assert.True(Reaches100(download.Progress));
             Assert.Equal(content, File.ReadAllText(Path.Combine(drop, "up.txt")));
 
             Assert.Equal(CompletionStatus.ErrorFileDoesNotExist, SshAgency.StartUploadFile(Local("none.txt"), _remote, null, null).CompletionStatus);
-            Assert.Equal(CompletionStatus.ErrorFileDoesNotExist, SshAgency.StartDownloadFile("none.txt", drop, -1, null, null).CompletionStatus);
+            Assert.Equal(CompletionStatus.ErrorFileDoesNotExist, ReportedAsLastError(SshAgency.StartDownloadFile("none.txt", drop, -1, null, null)).CompletionStatus);
         }
 
         [Fact]
@@ -196,7 +208,7 @@ namespace Tests
 
             var overwrite = Run((p, c) => SshAgency.StartUploadFolder(Path.Combine(_local, "src"), _remote, true, false, p, c));
             Assert.True(overwrite.Completed.IsOkay);
-            Assert.Equal(100, overwrite.Progress.Last());
+            Assert.True(Reaches100(overwrite.Progress));
             Assert.Equal("1", Remote(c => c.ReadAllText(_remote + "/one.txt")));
             Assert.Equal("22", Remote(c => c.ReadAllText(_remote + "/deep/two.txt")));
             Assert.True(Remote(c => c.Exists(_remote + "/old.txt")));
@@ -230,9 +242,15 @@ namespace Tests
             Assert.False(Directory.Exists(Path.Combine(_local, "flat", name, "sub")));
             var deep = Run((p, c) => SshAgency.StartDownloadFolder(_remote, Path.Combine(_local, "deep"), true, p, c));
             Assert.True(deep.Completed.IsOkay);
-            Assert.Equal(100, deep.Progress.Last());
+            Assert.True(Reaches100(deep.Progress));
             Assert.Equal("b", File.ReadAllText(Path.Combine(_local, "deep", name, "sub", "b.txt")));
-            Assert.Equal(CompletionStatus.ErrorDirectoryDoesNotExist, SshAgency.StartDownloadFolder(_remote + "/none", _local, true, null, null).CompletionStatus);
+            Assert.Equal(CompletionStatus.ErrorDirectoryDoesNotExist, ReportedAsLastError(SshAgency.StartDownloadFolder(_remote + "/none", _local, true, null, null)).CompletionStatus);
+
+            Put(_remote + "/locked.txt", "locked");
+            Remote(c => c.ChangePermissions(_remote + "/locked.txt", 0));
+            var failed = Run((p, c) => SshAgency.StartDownloadFolder(_remote, Path.Combine(_local, "failed"), false, p, c));
+            Assert.Equal(CompletionStatus.ErrorSshPermissionDenied, failed.Completed.CompletionStatus);
+            Assert.DoesNotContain(_remote + "/locked.txt", failed.Completed.ProgressInfo.ProcessedFiles.Select(f => f.Name));
         }
 
         [Fact]
@@ -251,6 +269,7 @@ namespace Tests
             Assert.False(SshAgency.DeleteFiles(_remote + "/none.txt").IsOkay);
             Assert.Equal(CompletionStatus.ErrorSshPathNotFound, SshAgency.LastErrorCode);
             Assert.NotNull(SshAgency.LastErrorMessage);
+            Assert.True(SshAgency.ChangeDirectory(_remote));
         }
 
         [Fact]
@@ -269,6 +288,13 @@ namespace Tests
             Assert.True(canceled.Completed.IsCanceled);
             Assert.Equal(CompletionStatus.Canceled, SshAgency.LastErrorCode);
             Assert.True(Remote(c => c.GetAttributes(_remote + "/big.bin").Size) < 64 * 1024 * 1024);
+
+            Assert.False(SshAgency.ChangeDirectory(_remote + "/none"));
+            Assert.True(canceled.Completed.IsCanceled);
+            Remote(c => c.CreateDirectory(_remote + "/next"));
+            var next = Run((p, c) => SshAgency.StartUploadFile(Local("next.txt", "next"), _remote + "/next", p, c));
+            Assert.True(next.Started.IsOkay && next.Completed.IsOkay);
+            Assert.Equal("next", Remote(c => c.ReadAllText(_remote + "/next/next.txt")));
         }
 
         static (List<ProgressInfo> Progress, CompletionStatus Completed) RetrieveDiagnostics(string password, string log, params string[] commands)

@@ -121,8 +121,10 @@ namespace Tests
             var a = OpenChild("a");
             var b = OpenChild("b");
             _w.Ui(() => Command(40601));
+            _w.Settle();
             _w.Ui(() => Assert.NotEqual(a.Left, b.Left));
             _w.Ui(() => Command(40602));
+            _w.Settle();
             _w.Ui(() => Assert.True(a.Left != b.Left && a.Top != b.Top && a.Width == b.Width));
             _w.Ui(() =>
             {
@@ -207,6 +209,7 @@ namespace Tests
         public void NetworkViewSplitsOnResizeFillsListOnSelectionAndMovesDroppedSite()
         {
             Module1.FirstPC = BuildNetwork();
+            _w.Settle();
             _w.Ui(() =>
             {
                 Module1.ViewBy = 1;

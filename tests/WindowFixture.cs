@@ -34,6 +34,22 @@ namespace Tests
         /// <summary>Lets the UI thread handle what was posted to it.</summary>
         public void Pump() => Ui(Application.DoEvents);
 
+        /// <summary>
+        /// Lets the UI thread handle what the X server still owes it for earlier moves and resizes: Mono applies each
+        /// ConfigureNotify as it comes, so one left from an earlier layout brings that layout's bounds back for a moment.
+        /// Reading the pointer is a round trip that the server answers after the events of all earlier requests; the
+        /// second pass takes the events of the resizes that the first one made.
+        /// </summary>
+        public void Settle()
+        {
+            for (var i = 0; i < 2; i++)
+                Ui(() =>
+                {
+                    _ = Cursor.Position;
+                    Application.DoEvents();
+                });
+        }
+
         public void Dispose()
         {
             Frame.BeginInvoke(new Action(Frame.Close));

@@ -1112,7 +1112,7 @@ namespace Installer.InstallTools
             {
                 // Each numeric group takes one to four digits, and the hex groups accept uppercase
                 // only, so "12-34-370-abc-1234" fails. A null key throws and is reported as false.
-                Regex rg = new Regex(@"\d{1,4}-\d{1,4}-(370|371)-[A-F0-9]{3}-[A-F0-9]{4}$");
+                Regex rg = new Regex(@"^\d{1,4}-\d{1,4}-(370|371)-[A-F0-9]{3}-[A-F0-9]{4}$");
 
                 if (!rg.IsMatch(productKey))
                 {

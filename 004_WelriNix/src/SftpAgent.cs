@@ -259,13 +259,25 @@ namespace WelriNix
         }
 
         /// <summary>
-        /// Changes current directory to the specified target directory.
+        /// Changes current directory to the specified target directory, as an operation of its own.
+        /// </summary>
+        /// <param name="target">Target SFTP directory</param>
+        /// <param name="discover">if set to <c>true</c> the content of the current directory is listed.</param>
+        /// <returns>The status of the SFTP operation.</returns>
+        public SftpOperationState ChangeDirectory(string target, bool discover)
+        {
+            _operationState = new SftpOperationState(CompletionStatus.Okay);
+            return ChangeCurrentDirectory(target, discover);
+        }
+
+        /// <summary>
+        /// Changes current directory to the specified target directory within the running operation.
         /// </summary>
         /// <param name="target">Target SFTP directory</param>
         /// <param name="discover">if set to <c>true</c> the content of the current directory is listed.</param>
         /// <returns>The status of the SFTP operation.</returns>
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
-        public SftpOperationState ChangeDirectory(string target, bool discover)
+        private SftpOperationState ChangeCurrentDirectory(string target, bool discover)
         {
             Utilities.Trace(string.Format("Changing directory to '{0}'...", target));
 
@@ -342,7 +354,7 @@ namespace WelriNix
                     var currentDir = CurrentDirectory;
                     UploadFolder(source, targetDirectory, vacateFolders);
                     if (_operationState.IsOkay && currentDir != null)
-                        ChangeDirectory(currentDir, true);
+                        ChangeCurrentDirectory(currentDir, true);
                 }
 
                 _operationState.SummarizeRemainingFolderItems(source, targetDirectory);
@@ -428,7 +440,7 @@ namespace WelriNix
             if (CurrentDirectory != null && CurrentDirectory.Equals(targetDirectory, StringComparison.OrdinalIgnoreCase))
                 return _operationState;
 
-            return ChangeDirectory(targetDirectory, false);
+            return ChangeCurrentDirectory(targetDirectory, false);
         }
 
         /// <summary>
@@ -1241,11 +1253,10 @@ namespace WelriNix
             var currentDir = CurrentDirectory;
             DownloadFolder(remoteDirectory, dropRootPath, includeSubdirectories);
             if (currentDir != null)
-                ChangeDirectory(currentDir, true);
+                ChangeCurrentDirectory(currentDir, true);
 
             if (!_operationState.IsCanceled)
             {
-                CompleteOperation();
                 if (_operationState.ProgressInfo.PercentTotal != 100)
                 {
                     _operationState.ProgressInfo.PercentTotal = 100;
@@ -1444,7 +1455,7 @@ namespace WelriNix
                 else
                 {
                     var fileName = _operationState.ProgressInfo.CurrentItem;
-                    if (fileName != null)
+                    if (fileName != null && _operationState.IsOkay)
                         _operationState.ProgressInfo.AddProcessedFile(fileName);
 
                     if (!UpdateIsThrottled(_operationState.ProgressInfo.PercentTotal))

@@ -186,6 +186,11 @@ namespace WelriNix
             LastErrorCode = s_sftpAgent.CompletionStatus;
             LastErrorMessage = s_sftpAgent.CompletionMessage;
         }
+        private static void UpdateLastCodeAndMessageSftp(SftpOperationState state)
+        {
+            LastErrorCode = state.CompletionStatus;
+            LastErrorMessage = state.CompletionMessage;
+        }
         private static void UpdateLastCodeAndMessageSsh(CompletionStatus status)
         {
             LastErrorCode = status;
@@ -263,7 +268,7 @@ namespace WelriNix
                 SftpOperationState state = s_sftpAgent.StartDownloadFile(fileName, localDropFolder, remoteFileSize,
                     SftpProgressCallback, SftpCompletionCallback, new UpdateThrottle(100, 500));
 
-                UpdateLastCodeAndMessageSftp();
+                UpdateLastCodeAndMessageSftp(state);
                 return state;
             }
         }
@@ -366,7 +371,7 @@ namespace WelriNix
                 SftpOperationState state = s_sftpAgent.StartDownloadFolder(remoteDirectory, localDropFolder, includeSubdirectories, SftpProgressCallback, SftpCompletionCallback,
                     new UpdateThrottle(100, 500));
 
-                UpdateLastCodeAndMessageSftp();
+                UpdateLastCodeAndMessageSftp(state);
                 return state;
             }
         }
@@ -387,7 +392,7 @@ namespace WelriNix
            
             SftpOperationState state = s_sftpAgent.ListDirectory(targetDirectory, includeSubdirectories);
 
-            UpdateLastCodeAndMessageSftp();
+            UpdateLastCodeAndMessageSftp(state);
             return state;
         }
 
@@ -408,7 +413,7 @@ namespace WelriNix
 
             SftpOperationState state = s_sftpAgent.DownloadFile(fileName, localDropFolder);
 
-            UpdateLastCodeAndMessageSftp();
+            UpdateLastCodeAndMessageSftp(state);
             return state;
         }
 
