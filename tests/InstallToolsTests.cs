@@ -238,6 +238,9 @@ namespace Tests
             Assert.Equal("path=D:/Data\\old", Read("sub/a.config"));
             Assert.Equal("PATH=D:/Data\\old", Read("sub/deep/b.config"));
             Assert.Equal(@"path=C:\Data\old", Read("sub/c.txt"));
+            File("sub/x86.config", @"path=C:\Program Files (x86)\App");
+            Assert.True(_config.ReplaceStringInAllFiles(Path.Combine(_dir, "sub"), "*.config", @"C:\Program Files (x86)", @"D:\Apps"));
+            Assert.Equal(@"path=D:\Apps\App", Read("sub/x86.config"));
             Assert.True(_config.ReplaceStringInAllFiles(Path.Combine(_dir, "none"), "*.config", "a", "b"));
             Assert.False(_config.ReplaceStringInAllFiles(_dir, "*.config", "a", " "));
         }

@@ -44,6 +44,10 @@ namespace Tests
             pkt[2] = 0x20;
             Assert.Equal(1, Module1.UpgradeFrames(0, pkt, srec, 100));
             Assert.Equal(133, (byte)pkt[3]);
+            Assert.Equal(1, Module1.UpgradeFrames(0, pkt, Text(new string('x', 200)), 200));
+            Assert.Equal(233, (byte)pkt[3]);
+            Assert.Equal(1, Module1.UpgradeFrames(1, pkt, Text(new string('x', 200)), 200));
+            Assert.Equal(236, (byte)pkt[3]);
             Assert.Equal(3, Module1.UpgradeFrames(0, pkt, srec, 500));
             Assert.Equal(new[] { 3, 2, 1 }, new[] { 0, 1, 2 }.Select(i => Module1.FrameCount(pkt + i * 256)));
             Assert.Equal(new[] { 0xEF, 0xF7, 61 }, new[] { 0, 1, 2 }.Select(i => (int)(byte)pkt[i * 256 + 3]));
@@ -149,6 +153,9 @@ namespace Tests
             Assert.Equal(1, Module1.CalculateTotalSegments(0, 2, 1, 9));
             Module1.ModbusFileNum = 3;
             Assert.Equal(0, Module1.CalculateTotalSegments(0, 2, 1, 9));
+            var cycles = System.Threading.Tasks.Task.Run(() => Module1.CalculateMaximumCycles(0, 1, 1, 9));
+            Assert.True(cycles.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(65535, cycles.Result);
             Assert.Equal(new[] { 0.001, 0.01, 1, 1000, 1 }, new[] { -3, -2, 0, 3, 5 }.Select(Module1.GetModbusScaleValue));
             Assert.Equal(new[] { 1, 5, 1 }, new uint[] { 40001, 30005, 400001 }.Select(a => (int)Module1.MapToRawModbusAddr(a)));
             Module1.ModbusRegisterOffset = 0;
@@ -270,6 +277,8 @@ namespace Tests
             Assert.Null(Str(Module1.GetFileNameOnly(Text("b.txt"))));
             Assert.Equal("", Str(Module1.FindNumber(Text("b.txt"))));
             Assert.Equal("42x", Str(Module1.FindNumber(Text("ab42x"))));
+            var empty = Text("");
+            Assert.Equal((IntPtr)empty, (IntPtr)Module1.FindNumber(empty));
             var display = Text("AAA");
             Module1.GetDisplayID(display, Text("1:?"));
             Assert.Equal("1 +", Str(display));

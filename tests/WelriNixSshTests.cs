@@ -251,6 +251,7 @@ namespace Tests
             var failed = Run((p, c) => SshAgency.StartDownloadFolder(_remote, Path.Combine(_local, "failed"), false, p, c));
             Assert.Equal(CompletionStatus.ErrorSshPermissionDenied, failed.Completed.CompletionStatus);
             Assert.DoesNotContain(_remote + "/locked.txt", failed.Completed.ProgressInfo.ProcessedFiles.Select(f => f.Name));
+            Assert.DoesNotContain(100, failed.Progress);
         }
 
         [Fact]
@@ -334,6 +335,19 @@ namespace Tests
             var wrong = RetrieveDiagnostics("not-the-pass", null, "SHOW TIME");
             Assert.Equal(CompletionStatus.CommStatusResponseTimeout, wrong.Completed);
             Assert.Equal(CompletionStatus.CommStatusResponseTimeout, SshAgency.LastErrorCode);
+
+            // An agent started again closes the log of its earlier run.
+            var agent = new SshTerminalAgent(2);
+            var logs = new[] { Local("first.log"), Local("second.log") };
+            foreach (var path in logs)
+            {
+                var done = new ManualResetEventSlim();
+                Assert.Equal(CompletionStatus.Okay, agent.StartRetrieveDiagnostics(Host, SshPort, Setting("WELRINIX_METER_USER"),
+                    Setting("WELRINIX_METER_PASSWORD"), "METER1", "diag", path, new[] { "SHOW TIME" }, null, s => done.Set()));
+                Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
+            }
+            agent.Dispose();
+            File.Open(logs[0], FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]
@@ -358,6 +372,7 @@ namespace Tests
                     reply.Append(Encoding.ASCII.GetString(TlsAgency.ReadTls(session, 100)));
                 Assert.Null(TlsAgency.ReadTls("[none]:1", 10));
                 Assert.False(TlsAgency.WriteTls("[none]:1", new byte[1]));
+                Assert.False(new TlsAgent(Host, port, name).ValidateServerCertificate(null, null, null, SslPolicyErrors.RemoteCertificateNameMismatch));
             }
             finally
             {

@@ -25,11 +25,13 @@ namespace Installer.InstallTools
                 // Reads the system environment value from the registry, not from the process, so a
                 // 32-bit process on 64-bit Windows still sees the machine architecture. Anything
                 // other than exactly "x86" counts as 64-bit, and a missing key or value throws.
-                RegistryKey registryKeyProperties = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager\Environment");
-                string machineType = (string)registryKeyProperties.GetValue("PROCESSOR_ARCHITECTURE");
-                if (machineType.Equals("x86"))
-                    return false;
-                return true;
+                using (RegistryKey registryKeyProperties = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager\Environment"))
+                {
+                    string machineType = (string)registryKeyProperties.GetValue("PROCESSOR_ARCHITECTURE");
+                    if (machineType.Equals("x86"))
+                        return false;
+                    return true;
+                }
             }
         }
         /// <summary>

@@ -15,13 +15,14 @@ namespace Installer.InstallTools {
         /// <summary>
         /// Runs the wrapper in its own AppDomain based at targetDirectoryPath, so the Framework
         /// assembly and its dependencies resolve from that folder. Inputs and outputs pass through
-        /// AppDomain data slots. Every failure is logged and returns false, and the domain is never
-        /// unloaded here.
+        /// AppDomain data slots. Every failure is logged and returns false, and the domain is
+        /// unloaded at the end.
         /// </summary>
         public bool GenerateObjectFactoryConfiguration(string targetDirectoryPath, string categories) {
+            AppDomain wrapperDomain = null;
             try {
                 var setup = new AppDomainSetup {ApplicationBase = targetDirectoryPath, ApplicationName = ApplicationName};
-                AppDomain wrapperDomain = AppDomain.CreateDomain(ApplicationName, AppDomain.CurrentDomain.Evidence, setup);
+                wrapperDomain = AppDomain.CreateDomain(ApplicationName, AppDomain.CurrentDomain.Evidence, setup);
 
                 if (wrapperDomain == null) {
                     SetupLog.Write(string.Format("Unable to create App Domain in folder: {0}", targetDirectoryPath), true);
@@ -61,6 +62,10 @@ namespace Installer.InstallTools {
             catch (Exception ex) {
                 SetupLog.Write(string.Format("An error ocurred while generating the object factory config. Error: {0}, StackTrace: {1}", ex.Message, ex.StackTrace), true);
                 return false;
+            }
+            finally {
+                if (wrapperDomain != null)
+                    AppDomain.Unload(wrapperDomain);
             }
         }
 

@@ -823,30 +823,22 @@ namespace Installer.InstallTools
                 {
                     string filePathTarget = Path.Combine(fileInfo.DirectoryName, fileInfo.Name);
                     string fileContent = CommonClass.TryReadFile(filePathTarget);
-                    string patternToFind = oldString;
+                    // oldString is matched as plain text, ignoring case, so a Windows path such as
+                    // C:\Program Files (x86) matches literally, and newString is written as it is.
+                    string patternToFind = Regex.Escape(oldString);
                     bool isReadOnlysAttribute = false;
-                    //if oldString have additional slash add one more to satisfy new regex format
-                    if (patternToFind.Contains(@"\"))
-                    {
-                        // oldString is used as a regular expression. Doubling backslashes lets a
-                        // Windows path match literally: C:\Data becomes the pattern C:\\Data.
-                        // Other metacharacters such as '.' or '(' keep their regex meaning, and
-                        // '$' sequences in newString are read as substitutions.
-                        patternToFind = patternToFind.Replace(@"\", @"\\");
-                    }
-                    string replacedFileContent = Regex.Replace(fileContent, patternToFind, newString, RegexOptions.IgnoreCase);
-                    // The read-only flag is lifted only for the write. Afterwards Attributes is
-                    // assigned ReadOnly alone.
+                    string replacedFileContent = Regex.Replace(fileContent, patternToFind, newString.Replace("$", "$$"), RegexOptions.IgnoreCase);
+                    // The read-only flag is lifted only for the write; the other attributes are kept.
                     if (fileInfo.IsReadOnly)
                     {
                         isReadOnlysAttribute = true;
-                        fileInfo.Attributes = FileAttributes.Normal;
+                        fileInfo.Attributes &= ~FileAttributes.ReadOnly;
                     }
 
                     File.WriteAllText(filePathTarget, replacedFileContent);
                     if (isReadOnlysAttribute)
                     {
-                        fileInfo.Attributes = FileAttributes.ReadOnly;
+                        fileInfo.Attributes |= FileAttributes.ReadOnly;
                     }
                 }
             }
@@ -1007,20 +999,22 @@ namespace Installer.InstallTools
             {
                 if (File.Exists(prodInfoFile))
                 {
-                    XmlTextReader reader = new XmlTextReader(prodInfoFile);
-                    // A null resolver keeps the reader from fetching external DTDs or entities
-                    // named in the file.
-                    reader.XmlResolver = null;
-
-                    // Read does not visit attributes, and element nodes have an empty Value.
-                    // version therefore has to equal the complete text of a single text, CDATA,
-                    // comment or whitespace node, so "6.0" does not match " 6.0 ".
-                    while (reader.Read())
+                    using (XmlTextReader reader = new XmlTextReader(prodInfoFile))
                     {
-                        if (reader.Value == version)
+                        // A null resolver keeps the reader from fetching external DTDs or entities
+                        // named in the file.
+                        reader.XmlResolver = null;
+
+                        // Read does not visit attributes, and element nodes have an empty Value.
+                        // version therefore has to equal the complete text of a single text, CDATA,
+                        // comment or whitespace node, so "6.0" does not match " 6.0 ".
+                        while (reader.Read())
                         {
-                            SetupLog.Write(reader.Value);
-                            return true;
+                            if (reader.Value == version)
+                            {
+                                SetupLog.Write(reader.Value);
+                                return true;
+                            }
                         }
                     }
                 }

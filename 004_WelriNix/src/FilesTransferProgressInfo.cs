@@ -19,7 +19,7 @@ namespace WelriNix
     {
         private List<string> _processedFolders = new List<string>();
         /// <summary>
-        /// Keyed by name, so adding the same file twice throws an ArgumentException.
+        /// Keyed by name, so adding the same file again replaces its entry.
         /// </summary>
         private Dictionary<string, ServerFile> _processedFiles = new Dictionary<string, ServerFile>();
         private List<string> _skippedFolders = new List<string>();

@@ -437,7 +437,7 @@ namespace WelriNix
                 return _operationState;
             }
 
-            if (CurrentDirectory != null && CurrentDirectory.Equals(targetDirectory, StringComparison.OrdinalIgnoreCase))
+            if (CurrentDirectory != null && CurrentDirectory.Equals(targetDirectory, StringComparison.Ordinal))
                 return _operationState;
 
             return ChangeCurrentDirectory(targetDirectory, false);
@@ -617,6 +617,7 @@ namespace WelriNix
 
             try
             {
+                _operationState.ProgressInfo.CurrentItem = fileName;
                 _downloadTempPath = GetTemporaryFileForWriting();
                 Utilities.Trace("Using temporary file " + _downloadTempPath, true);
                 _downloadDestinationPath = GetDestnationFilePath(fileName, localDropFolder);
@@ -628,12 +629,17 @@ namespace WelriNix
                     null,
                     DownloadFileProgressCallback);
                 CompleteOperation();
-                _operationState.ProgressInfo.CurrentItem = fileName;
                 Utilities.Trace(string.Format("File ({0} bytes) download started", remoteFileSize));
                 Utilities.Trace(_downloadDestinationPath, true);
             }
             catch (Exception ex)
             {
+                if (_downloadFileStream != null)
+                {
+                    _downloadFileStream.Dispose();
+                    _downloadFileStream = null;
+                    File.Delete(_downloadTempPath);
+                }
                 _operationState.CompleteOperation(ex, fileName);
                 Utilities.TraceError("Failed to download file '" + fileName + "' due to exception: " + ex.Message);
             }
@@ -691,6 +697,7 @@ namespace WelriNix
                 var fileName = Path.GetFileName(filePath);
                 try
                 {
+                    _operationState.ProgressInfo.CurrentItem = destinationDirectory + "/" + fileName;
                     _uploadFileStream = File.OpenRead(filePath);
                     _sftpUploadAsyncResult = (SftpUploadAsyncResult)
                         _sftpClient.BeginUploadFile(
@@ -702,11 +709,12 @@ namespace WelriNix
                             UploadFileProgressCallback);
 
                     _operationState.SetStatus(CompletionStatus.Okay);
-                    _operationState.ProgressInfo.CurrentItem = destinationDirectory + "/" + fileName;
                     Utilities.Trace("Upload initiated");
                 }
                 catch (Exception ex)
                 {
+                    _uploadFileStream?.Dispose();
+                    _uploadFileStream = null;
                     CompleteOperation(ex, "Failed to initiate upload file '" + filePath + "' to '" + destinationDirectory + "'", filePath);
                 }
             }
@@ -844,6 +852,8 @@ namespace WelriNix
             }
             catch (Exception ex)
             {
+                _uploadFileStream?.Dispose();
+                _uploadFileStream = null;
                 exception = ex;
             }
 
@@ -928,6 +938,12 @@ namespace WelriNix
             catch (Exception ex)
             {
                 exception = ex;
+                if (_downloadFileStream != null)
+                {
+                    _downloadFileStream.Dispose();
+                    _downloadFileStream = null;
+                    File.Delete(_downloadTempPath);
+                }
                 CompleteOperation(ex, "Completion of downloading a file during completion callback resulted in error",
                     _operationState.ProgressInfo.CurrentItem);
             }
@@ -936,8 +952,10 @@ namespace WelriNix
 
             if (!_operationState.IsCanceled)
             {
-                if (fileName != null)
+                if (fileName != null && exception == null)
                     _operationState.ProgressInfo.AddProcessedFile(fileName);
+                else if (fileName != null)
+                    _operationState.ProgressInfo.AddSkippedFile(fileName);
                 _operationState.CompleteOperation(exception, fileName);
             }
             else if (fileName != null)
@@ -956,7 +974,7 @@ namespace WelriNix
         /// <returns><c>true</c> if current SFTP directory is equal to or could be successfully changed to specified destination directory.</returns>
         private bool CheckUpdateCurrentDirectory(string destinationDirectory)
         {
-            if (destinationDirectory.Equals(CurrentDirectory, StringComparison.OrdinalIgnoreCase))
+            if (destinationDirectory.Equals(CurrentDirectory, StringComparison.Ordinal))
                 return true;
 
             // The target directory must exist at this point (remote var)
@@ -1036,7 +1054,8 @@ namespace WelriNix
         {
             if (_currentDirFiles != null)
             {
-                var file = _currentDirFiles.FirstOrDefault(f => f.Name.Equals(fileName, StringComparison.OrdinalIgnoreCase));
+                var file = _currentDirFiles.FirstOrDefault(f => f.Name.Equals(fileName, StringComparison.OrdinalIgnoreCase) ||
+                    GetServerPath(CurrentDirectory, f.Name).Equals(fileName, StringComparison.OrdinalIgnoreCase));
                 if (file != null)
                     return file.Size;
             }
@@ -1255,7 +1274,7 @@ namespace WelriNix
             if (currentDir != null)
                 ChangeCurrentDirectory(currentDir, true);
 
-            if (!_operationState.IsCanceled)
+            if (_operationState.IsOkay)
             {
                 if (_operationState.ProgressInfo.PercentTotal != 100)
                 {
@@ -1266,7 +1285,7 @@ namespace WelriNix
             }
             else
             {
-                Utilities.Trace(("All files are downloaded"));
+                Utilities.Trace(("Not all files are downloaded"));
             }
             if (_downloadFolderCompletionCallback != null)
                 _downloadFolderCompletionCallback(_operationState);
@@ -1376,6 +1395,7 @@ namespace WelriNix
             _signalFolderFileCompleted.Reset();
             try
             {
+                _operationState.ProgressInfo.CurrentItem = remoteSourceFilePath;
                 _downloadFileStream = File.Create(localDestinationFilePath);
                 _sftpDownloadAsyncResult = (SftpDownloadAsyncResult)_sftpClient.BeginDownloadFile(
                     remoteSourceFilePath,
@@ -1383,11 +1403,12 @@ namespace WelriNix
                     DownloadFolderFileCompletionCallback,
                     null,
                     DownloadFolderFileProgressCallback);
-                _operationState.ProgressInfo.CurrentItem = remoteSourceFilePath;
                 Utilities.Trace("Download for " + remoteSourceFilePath + " initiated");
             }
             catch (Exception ex)
             {
+                _downloadFileStream?.Dispose();
+                _downloadFileStream = null;
                 CompleteOperation(
                     ex,
                     "Failed to initiate download of file '" + remoteSourceFilePath + "'",
@@ -1436,6 +1457,8 @@ namespace WelriNix
             }
             catch (Exception ex)
             {
+                _downloadFileStream?.Dispose();
+                _downloadFileStream = null;
                 CompleteOperation(ex, "Completion of downloading a folder file during completion callback resulted in error",
                     _operationState.ProgressInfo.CurrentItem);
             }

@@ -152,9 +152,9 @@ namespace WelriNix
 
         internal void Update(int stage, long value)
         {
-            // Stages is never null after the two stage constructors, but the status-only
-            // constructor leaves it null; the null check covers that case for the name only.
-            ProgressInfo.Stage = Stages?[stage].Name;
+            // The status-only constructor leaves Stages null and a stage list may be empty; a
+            // missing stage has no name.
+            ProgressInfo.Stage = Stages?.ElementAtOrDefault(stage)?.Name;
             ProgressInfo.PercentTotal = GetProgressPercent(stage, value);
         }
 
@@ -187,7 +187,7 @@ namespace WelriNix
         {
             // With no stages, or one stage whose cap is zero, progress is all-or-nothing: 0 for no
             // value, otherwise 100.
-            if (Stages.Length == 0 || (Stages.Length == 1 && Stages[0].ValueCap == 0L))
+            if (Stages == null || Stages.Length == 0 || (Stages.Length == 1 && Stages[0].ValueCap == 0L))
                 return value == 0 ? 0 : 100;
 
             // Only the upper bound is checked; a negative stage reaches the array index below.

@@ -142,13 +142,12 @@ namespace WelriNix
                 return;
             }
             
-            // Cancelling one is always sufficient since they are mutually exclusive
+            // An SFTP session stays connected while diagnostics run, so both agents are cancelled
             if (s_sftpAgent != null)
             {
-                // Only one agent is cancelled; when both are set, the SFTP agent takes priority.
                 s_sftpAgent.CancelOperation();
             }
-            else if (s_sshTerminalAgent != null)
+            if (s_sshTerminalAgent != null)
             {
                 s_sshTerminalAgent.CancelOperation();
             }
@@ -481,8 +480,9 @@ namespace WelriNix
 
                     if (!result.IsOkay())
                     {
-                        // When the start fails, the reference is dropped, so CancelOperation no
-                        // longer reaches this agent.
+                        // When the start fails, the agent is disposed and the reference dropped, so
+                        // CancelOperation no longer reaches this agent.
+                        s_sshTerminalAgent.Dispose();
                         s_sshTerminalAgent = null;
                         UpdateLastCodeAndMessageSsh(result);
                     }

@@ -16,9 +16,9 @@ namespace WelriNix
     private bool _cancelled;
 
     /// <summary>
-    /// Static, so every instance shares the timeout set by the most recently constructed agent.
+    /// The response timeout of this agent's sessions.
     /// </summary>
-    private static TimeSpan _timeout;
+    private TimeSpan _timeout;
     private StreamWriter _dgdLog;
     // persistent progress and completion information
     private int _totalNumberOfProgressItems;
@@ -89,6 +89,9 @@ namespace WelriNix
       // selects diag mode. This choice determines both the login keyword and the prompt that is
       // expected.
       _isFactoryMode = diagnosticsAccessPassword != null && diagnosticsAccessPassword.Length >= 8;
+      // A log writer left from an earlier run of this agent is closed first.
+      _dgdLog?.Dispose();
+      _dgdLog = null;
       // try opening a log file for writing DGD session
       try
       {
@@ -214,8 +217,9 @@ namespace WelriNix
       if (!ret.IsOkay()) return ret;
 
       // After the password, the prompt must contain FAC or DIAG according to the mode chosen at
-      // start.
-      ret = ExecuteCommand(sstream, factoryPassword, GetMeterFactoryPrompt(meterGreeting));
+      // start. The carriage return makes a null password (diag mode) an empty line, so the
+      // password prompt is still answered.
+      ret = ExecuteCommand(sstream, factoryPassword + "\r", GetMeterFactoryPrompt(meterGreeting));
       if (!ret.IsOkay()) return ret;
 
       return CompletionStatus.Okay;

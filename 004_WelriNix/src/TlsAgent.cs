@@ -70,8 +70,8 @@ namespace WelriNix
 
       if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateNameMismatch)
       {
-        // We always accept name mismatches.
-        return true;
+        // A certificate issued for another name is refused.
+        return false;
       }
 
       return false;

@@ -262,15 +262,14 @@ internal partial class Module1
             numPackets = 0;
         maxCycles = 0;
         // Duration is raised one cycle at a time until the segment count reaches the packet
-        // budget. The loop relies on CalculateTotalSegments growing with duration. If it stays
-        // below numPackets, for example when it returns 0, the ushort counter only stops after
-        // wrapping around to 0.
+        // budget. If the count stays below numPackets, for example when it returns 0, the loop
+        // stops at the largest ushort, 65535.
         if (CalculateTotalSegments(WFCtype, 0, Sampling, Channels) < numPackets)
         {
             do
             {
                 maxCycles++;
-            } while (CalculateTotalSegments(WFCtype, maxCycles, Sampling, Channels) < numPackets);
+            } while (maxCycles < ushort.MaxValue && CalculateTotalSegments(WFCtype, maxCycles, Sampling, Channels) < numPackets);
         }
         return maxCycles;
     }

@@ -581,8 +581,8 @@ internal unsafe partial class Module1
                 pktBuffer[29] = (sbyte)msbPktLen;
                 pktBuffer[30] = (sbyte)lsbPktLen;
                 // With Length 100, pktLen is 107, pktCount 126 and total 133, which fits in one
-                // frame.
-                if (total <= 206)
+                // frame; up to 206 bytes of data fit.
+                if (Length <= 206)
                 {
                     MemoryCopy(pktBuffer + 36, srecBuffer, Length);
                     pktBuffer[3] = (sbyte)total;
@@ -647,7 +647,7 @@ internal unsafe partial class Module1
                 pktBuffer[28] = (sbyte)lsbPktLen;
                 pktBuffer[29] = (sbyte)msbPktLen;
                 pktBuffer[30] = (sbyte)lsbPktLen;
-                if (total <= 203)
+                if (Length <= 203)
                 {
                     MemoryCopy(pktBuffer + 39, srecBuffer, Length);
                     pktBuffer[3] = (sbyte)total;
@@ -738,13 +738,13 @@ internal unsafe partial class Module1
 
         if (@string != null)
         {
-            // The first character is tested before the loop moves on. If it is a NUL byte that is
-            // not a digit, the scan steps past the terminator.
+            // The terminator is tested before the scan moves on, so an empty string gives its
+            // terminator.
             while (IsDigitChar((byte)*str) == 0)
             {
-                str = str + 1;
                 if (*str == 0)
                     return str;
+                str = str + 1;
             }
         }
 
