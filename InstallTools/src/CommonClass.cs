@@ -45,12 +45,12 @@ namespace Installer.InstallTools
 
             // Data passed from the installer may carry a NUL terminator followed by leftover
             // bytes.
-            int indexOfSpace = value.IndexOf('\0'); // '\0' == NUL.        
+            int indexOfNul = value.IndexOf('\0'); // '\0' == NUL.        
 
             // A NUL at index 0 gives an empty string.
-            if (indexOfSpace >= 0)
+            if (indexOfNul >= 0)
             {
-                return value.Substring(0, indexOfSpace);
+                return value.Substring(0, indexOfNul);
             }
             return value;
         }
@@ -237,8 +237,7 @@ namespace Installer.InstallTools
         /// </summary>
         public string GetLogString(string strName, params object[] Args)
         {
-            string temp = this.GetLogString(strName);
-            return string.Format(temp, Args);
+            return string.Format(GetLogString(strName), Args);
         }
         
         public void SetCultureInfoID(int langID)
@@ -260,13 +259,11 @@ namespace Installer.InstallTools
             int maxTries = 5;
             int iTry = 0;
             Exception ex = null;
-            string toReturn;
             while (iTry < maxTries)
             {
                 try
                 {
-                    toReturn = File.ReadAllText(fullFilePath);
-                    return toReturn;
+                    return File.ReadAllText(fullFilePath);
                 }
                 catch (IOException fileEx)
                 {
@@ -275,7 +272,7 @@ namespace Installer.InstallTools
                         ex = fileEx;
                         iTry++;
                         SetupLog.Write(string.Format(LogStrings.Installation_FileLockedAttempt, fullFilePath));
-                        System.Threading.Thread.Sleep(5000);
+                        Thread.Sleep(5000);
                     }
                     else
                     { 

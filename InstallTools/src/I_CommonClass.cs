@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using Installer.InstallTools;
-
 namespace Installer.InstallTools
 {
     /// <summary>

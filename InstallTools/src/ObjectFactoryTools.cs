@@ -55,8 +55,8 @@ namespace Installer.InstallTools {
                 return false;
             }
             catch (TypeLoadException ex) {
-                const string mesage = "Unable to find the {0} class in the {1} assembly. Error: {2}, StackTrace: {3}";
-                SetupLog.Write(string.Format(mesage, ObjectFactoryWrapperClassName, FrameworkAssemblyName, ex.Message, ex.StackTrace), true);
+                const string message = "Unable to find the {0} class in the {1} assembly. Error: {2}, StackTrace: {3}";
+                SetupLog.Write(string.Format(message, ObjectFactoryWrapperClassName, FrameworkAssemblyName, ex.Message, ex.StackTrace), true);
                 return false;
             }
             catch (Exception ex) {

@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using Microsoft.Win32;
 
 namespace Installer.InstallTools
 {
@@ -17,9 +16,9 @@ namespace Installer.InstallTools
         }
 
         /// <summary>
-        /// Resolves the logger by name at run time, so this library has no compile-time reference
-        /// to InstallTools. Any load, lookup or invocation failure is logged to the console and
-        /// rethrown as InvalidOperationException.
+        /// Resolves the logger by name at run time, in the assembly named InstallTools. Any load,
+        /// lookup or invocation failure is logged to the console and rethrown as
+        /// InvalidOperationException.
         /// </summary>
         private static void LoadLoggerWithReflection(string entry, bool error)
         {
