@@ -42,13 +42,13 @@ namespace Installer.InstallTools
         {
             try
             {
-                bool comp = false;
+                bool acceptHigher = false;
                 // A '*' anywhere in targetVersion means "this version or higher". It is stripped
                 // before the list is split, so "10.0*" is tested as "10.0".
                 if (targetVersion.Contains("*"))
                 {
                     targetVersion = targetVersion.Replace("*", "");
-                    comp = true;
+                    acceptHigher = true;
                 }
 
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(regPath);
@@ -90,7 +90,7 @@ namespace Installer.InstallTools
                                     return true;
                                 }
                             }
-                            else if (comp)
+                            else if (acceptHigher)
                             {
                                 SetupLog.Write("Check for higher versions");
                                 try
@@ -231,7 +231,7 @@ namespace Installer.InstallTools
                 XDocument xDoc = XDocument.Load(configFilePath);
                 // Only add elements in no namespace are matched. Attributes are changed, never
                 // created. The file is saved and true is returned even when nothing matched.
-                IEnumerable<XElement> elementCollections = xDoc.Root.Descendants(xnTarget).Select(add => add);
+                IEnumerable<XElement> elementCollections = xDoc.Root.Descendants(xnTarget);
 
                 foreach (XElement xElem in elementCollections)
                 {
@@ -276,7 +276,7 @@ namespace Installer.InstallTools
                 string configFilePath = Path.Combine(directory, configName);
                 XDocument xDoc = XDocument.Load(configFilePath);
                 XName xnElement = XName.Get(idElementName);
-                IEnumerable<XElement> elementColl = xDoc.Root.Descendants(xnElement).Select(add => add);
+                IEnumerable<XElement> elementColl = xDoc.Root.Descendants(xnElement);
 
                 foreach (XElement xElem in elementColl)
                 {
@@ -354,7 +354,7 @@ namespace Installer.InstallTools
                 
                 // Elements are matched by name in no namespace. Every issuer or issuerMetadata
                 // element carrying an address attribute gets the same value.
-                var issuersWithAddress = xDoc.Root.Descendants(elementName).Where(issuer => issuer.Attributes().Any(a => (XName)Address == a.Name));
+                var issuersWithAddress = xDoc.Root.Descendants(elementName).Where(issuer => issuer.Attributes().Any(a => a.Name == Address));
                 var addressAttributes = issuersWithAddress.Select(issuer => issuer.Attribute(XName.Get(Address))).Where(xAttribute => null != xAttribute);
                 
                 foreach (var addressAttribute in addressAttributes)
@@ -462,7 +462,7 @@ namespace Installer.InstallTools
                 }
 
                 // Get the <policy> elements with resource and action attributes.
-                var policyElements = xDoc.Root.Descendants(XName.Get("policy")).Where(policy => policy.Attributes().Any(a => a.Name == (XName)"resource") && policy.Attributes().Any(a => a.Name == (XName)"action"));
+                var policyElements = xDoc.Root.Descendants(XName.Get("policy")).Where(policy => policy.Attributes().Any(a => a.Name == "resource") && policy.Attributes().Any(a => a.Name == "action"));
 
                 // Only policy elements carrying both resource and action are updated, and all of
                 // them get the same pair.
@@ -826,17 +826,17 @@ namespace Installer.InstallTools
                     // oldString is matched as plain text, ignoring case, so a Windows path such as
                     // C:\Program Files (x86) matches literally, and newString is written as it is.
                     string patternToFind = Regex.Escape(oldString);
-                    bool isReadOnlysAttribute = false;
+                    bool wasReadOnly = false;
                     string replacedFileContent = Regex.Replace(fileContent, patternToFind, newString.Replace("$", "$$"), RegexOptions.IgnoreCase);
                     // The read-only flag is lifted only for the write; the other attributes are kept.
                     if (fileInfo.IsReadOnly)
                     {
-                        isReadOnlysAttribute = true;
+                        wasReadOnly = true;
                         fileInfo.Attributes &= ~FileAttributes.ReadOnly;
                     }
 
                     File.WriteAllText(filePathTarget, replacedFileContent);
-                    if (isReadOnlysAttribute)
+                    if (wasReadOnly)
                     {
                         fileInfo.Attributes |= FileAttributes.ReadOnly;
                     }
@@ -1043,8 +1043,7 @@ namespace Installer.InstallTools
                 string sPwd = piClass.GetPassword("{35F6812A-FC7C-4881-A070-10D633AD6814}");
                 // The returned string carries the password in plain text and targets the master
                 // database. Any failure returns an empty string.
-                string targetString = string.Format("server={0};database=master;uid={1};pwd={2};", server, sUser, sPwd);
-                return targetString;
+                return string.Format("server={0};database=master;uid={1};pwd={2};", server, sUser, sPwd);
             }
             catch (Exception ex)
             {
@@ -1128,7 +1127,7 @@ namespace Installer.InstallTools
         /// <returns>String with any environment variables expanded</returns>
         public string SetStringPropertyValue(string inValue)
         {
-            return System.Environment.ExpandEnvironmentVariables(inValue);
+            return Environment.ExpandEnvironmentVariables(inValue);
         }
 
         /// <summary>
@@ -1420,16 +1419,16 @@ namespace Installer.InstallTools
                     // Saving the new Xml to the file
                     FileInfo fi = new FileInfo(xmlFile);
                     //To save readonly file.
-                    bool attributes = false;
+                    bool wasReadOnly = false;
                     // Saving over a read-only file fails, so the flag is cleared for the write and
                     // set again afterwards.
                     if (fi.IsReadOnly)
                     {
-                        attributes = true;
+                        wasReadOnly = true;
                         fi.IsReadOnly = false;
                     }
                     xDoc.Save(xmlFile);
-                    if (attributes)
+                    if (wasReadOnly)
                     {
                         fi.IsReadOnly = true;
                     }
