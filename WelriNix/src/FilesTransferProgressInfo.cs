@@ -70,7 +70,7 @@ namespace WelriNix
         }
 
         /// <summary>
-        /// Gets a collection of items known to have been skipped during asset transfer operatoin because of
+        /// Gets a collection of items known to have been skipped during asset transfer operation because of
         /// some error condition when attempting to process them
         /// </summary>
         /// <remarks>

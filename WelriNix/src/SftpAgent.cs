@@ -620,7 +620,7 @@ namespace WelriNix
                 _operationState.ProgressInfo.CurrentItem = fileName;
                 _downloadTempPath = GetTemporaryFileForWriting();
                 Utilities.Trace("Using temporary file " + _downloadTempPath, true);
-                _downloadDestinationPath = GetDestnationFilePath(fileName, localDropFolder);
+                _downloadDestinationPath = GetDestinationFilePath(fileName, localDropFolder);
                 _downloadFileStream = File.Create(_downloadTempPath);
                 _sftpDownloadAsyncResult = (SftpDownloadAsyncResult)_sftpClient.BeginDownloadFile(
                     fileName,
@@ -1003,7 +1003,7 @@ namespace WelriNix
         /// <param name="fileName">Name of the source file (including relative UNIX path).</param>
         /// <param name="localDropFolder">The local drop folder, to which the remote file is downloaded.</param>
         /// <returns>Full path of the target file.</returns>
-        private static string GetDestnationFilePath(string fileName, string localDropFolder)
+        private static string GetDestinationFilePath(string fileName, string localDropFolder)
         {
             Directory.CreateDirectory(localDropFolder);
             var fullPath = Path.Combine(localDropFolder, Path.Combine(fileName.Split('/')));
@@ -1137,7 +1137,7 @@ namespace WelriNix
         }
 
         /// <summary>
-        /// Lists the directory recursively and fills the list of files and sub directorie folders.
+        /// Lists the directory recursively and fills the list of files and subfolders.
         /// </summary>
         /// <param name="operationState">State of the operation.</param>
         /// <param name="directory">The directory to list.</param>
@@ -1428,7 +1428,7 @@ namespace WelriNix
         /// </remarks>
         private void DownloadFolderFileProgressCallback(ulong progress)
         {
-            _operationState.IncerementProgressUnbounded();
+            _operationState.IncrementProgressUnbounded();
 
             if (UpdateIsThrottled(_operationState.ProgressInfo.PercentTotal))
                 return;
@@ -1904,7 +1904,7 @@ namespace WelriNix
 
         #endregion IDisposable Support
 
-        #region Auxilary classes
+        #region Auxiliary classes
 
         private class UploadParameters
         {
@@ -1921,6 +1921,6 @@ namespace WelriNix
             public bool IncludeSubdirectories { get; set; }
         }
 
-        #endregion Auxilary classes
+        #endregion Auxiliary classes
     }
 }

@@ -238,7 +238,7 @@ namespace WelriNix
         /// With no known total, progress approaches 100 without reaching it: n/(n+10), so update 10
         /// gives 50 and update 90 gives 90.
         /// </summary>
-        internal void IncerementProgressUnbounded()
+        internal void IncrementProgressUnbounded()
         {
             // Post-increment means the first call reports 0 percent.
             var relCount = _unboundedUpdateCount++;
@@ -328,7 +328,7 @@ namespace WelriNix
             var targetPath = Path.Combine(TempDirectory, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(targetPath);
 
-            bool error = true;
+            bool extracted = true;
             try
             {
                 System.IO.Compression.ZipFile.ExtractToDirectory(name, targetPath);
@@ -336,11 +336,11 @@ namespace WelriNix
             }
             catch (InvalidDataException)
             {
-                error = false;
+                extracted = false;
                 Directory.Delete(targetPath, true);
             }
 
-            return error;
+            return extracted;
         }
 
         /// <summary>
@@ -438,11 +438,11 @@ namespace WelriNix
         }
 
         /// <summary>
-        /// Assumes path starts with basePase followed by one separator character, which is dropped.
+        /// Assumes path starts with basePath followed by one separator character, which is dropped.
         /// </summary>
-        private static string RemoveBasePath(string path, string basePase)
+        private static string RemoveBasePath(string path, string basePath)
         {
-            return path.Substring(basePase.Length + 1);
+            return path.Substring(basePath.Length + 1);
         }
 
         internal static T Clamp<T>(this T val, T min, T max)
