@@ -313,15 +313,15 @@ namespace Tests
             Assert.Equal(7 * 256 % 65536, Module1.Read_ANSI_Table(table, 9));
             Assert.Equal(new byte[] { 0, 1, 5, 9, 0 }, new[] { 0, 256, 5 * 256, 5 * 256 + 9, 6 * 256 }.Select(i => (byte)table[i]));
 
-            var holder = stackalloc std.lu[1];
+            var holder = stackalloc std.unique_ptr<ModuleInfo>[1];
             var info = (ModuleInfo*)Marshal.AllocHGlobal(16);
             Assert.True(Module1.SetModuleInfo(holder, info) == holder && Module1.GetModuleInfo(holder) == info);
             Module1.FreeModuleInfo(holder);
-            var text = stackalloc std.nd[1];
-            text->_Ptr = (void*)Marshal.AllocHGlobal(24864);
+            var text = stackalloc std.unique_ptr<sbyte>[1];
+            text->_Ptr = (sbyte*)Marshal.AllocHGlobal(24864);
             Module1.FreeTextBuffer(text);
-            var large = stackalloc std.nu[1];
-            large->_Ptr = (void*)Marshal.AllocHGlobal(65556);
+            var large = stackalloc std.unique_ptr<sbyte>[1];
+            large->_Ptr = (sbyte*)Marshal.AllocHGlobal(65556);
             Module1.FreeLargeBuffer(large);
         }
     }

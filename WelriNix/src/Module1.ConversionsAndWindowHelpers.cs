@@ -33,13 +33,13 @@ internal partial class Module1
             {
                 do
                 {
-                    tokenEnd = (sbyte*)((nint)tokenEnd + 1);
+                    tokenEnd++;
                 }
                 while (*tokenEnd != 0);
             }
 
             // A zero length here means the remaining text is empty, so there is no token.
-            if ((nint)tokenEnd - (nint)token != 0)
+            if (tokenEnd - token != 0)
             {
                 current = first;
                 if (strchr(Delimiters, (int)current) != null)
@@ -48,7 +48,7 @@ internal partial class Module1
                     // null instead of an empty token.
                     while (true)
                     {
-                        token = (sbyte*)((nint)token + 1);
+                        token++;
                         first = *token;
                         current = first;
                         scan = token;
@@ -57,14 +57,14 @@ internal partial class Module1
                         {
                             do
                             {
-                                scan = (sbyte*)((nint)scan + 1);
+                                scan++;
                             }
                             while (*scan != 0);
                         }
 
-                        if ((nint)scan - (nint)token == 0)
+                        if (scan - token == 0)
                         {
-                            return (sbyte*)0;
+                            return null;
                         }
 
                         if (strchr(Delimiters, (int)current) == null)
@@ -81,7 +81,7 @@ internal partial class Module1
                 {
                     do
                     {
-                        end = (sbyte*)((nint)end + 1);
+                        end++;
                         current = *end;
                     }
                     while (strchr(Delimiters, (int)current) == null);
@@ -94,7 +94,7 @@ internal partial class Module1
                     {
                         do
                         {
-                            rest = (sbyte*)((nint)rest + 1);
+                            rest++;
                         }
                         while (*rest != 0);
                     }
@@ -102,10 +102,10 @@ internal partial class Module1
                     // If characters follow the delimiter, the delimiter is cut to 0 and the cursor
                     // moves one past it. Otherwise the cursor is left on the terminator, so the
                     // next call returns null.
-                    if ((nint)rest - (nint)end != 0)
+                    if (rest - end != 0)
                     {
                         *end = 0;
-                        *Next = (sbyte*)((nint)end + 1);
+                        *Next = end + 1;
                         return token;
                     }
                 }
@@ -115,7 +115,7 @@ internal partial class Module1
             }
         }
 
-        return (sbyte*)0;
+        return null;
     }
 
     /// <summary>
@@ -136,19 +136,19 @@ internal partial class Module1
         {
             do
             {
-                scan = (sbyte*)((nint)scan + 1);
+                scan++;
             }
             while (*scan != 0);
         }
 
-        if ((nint)scan - (nint)token != 0)
+        if (scan - token != 0)
         {
             end = token;
             if (strchr(Delimiters, (int)current) == null)
             {
                 do
                 {
-                    end = (sbyte*)((nint)end + 1);
+                    end++;
                     current = *end;
                 }
                 while (strchr(Delimiters, (int)current) == null);
@@ -161,15 +161,15 @@ internal partial class Module1
                 {
                     do
                     {
-                        rest = (sbyte*)((nint)rest + 1);
+                        rest++;
                     }
                     while (*rest != 0);
                 }
 
-                if ((nint)rest - (nint)end != 0)
+                if (rest - end != 0)
                 {
                     *end = 0;
-                    *Next = (sbyte*)((nint)end + 1);
+                    *Next = end + 1;
                     return token;
                 }
             }
@@ -178,7 +178,7 @@ internal partial class Module1
             return token;
         }
 
-        return (sbyte*)0;
+        return null;
     }
     
     internal static uint GetDefaultFlashType(ushort DevType)
@@ -266,8 +266,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Fills a Win32 SYSTEMTIME from seconds since 1970-01-01. The offsets 0,2,4,6,8,10,12,14 are
-    /// wYear, wMonth, wDayOfWeek, wDay, wHour, wMinute, wSecond and wMilliseconds.
+    /// Fills a Win32 SYSTEMTIME from seconds since 1970-01-01.
     /// </summary>
     internal static unsafe void DosFromUnix(_SYSTEMTIME* st, uint value)
     {
@@ -276,30 +275,30 @@ internal partial class Module1
         // small negative time and shown on 1969-12-31. In that branch wDayOfWeek is not written.
         if (value > 4294924096)
         {
-            *(ushort*)st = 1969;
-            *(ushort*)((nint)st + 2) = 12;
-            *(ushort*)((nint)st + 6) = 31;
+            st->wYear = 1969;
+            st->wMonth = 12;
+            st->wDay = 31;
             // Adding 86400 wraps the uint back to the seconds into the last day of 1969. Only the
             // time fields are taken from it.
             value = value + 86400;
-            *(ushort*)((nint)st + 14) = 0;
+            st->wMilliseconds = 0;
             minutes = value / 60;
-            *(ushort*)((nint)st + 12) = (ushort)((int)value - (int)minutes * 60);
-            *(ushort*)((nint)st + 10) = (ushort)(minutes % 60);
-            *(ushort*)((nint)st + 8) = (ushort)((value / 3600) % 24);
+            st->wSecond = (ushort)((int)value - (int)minutes * 60);
+            st->wMinute = (ushort)(minutes % 60);
+            st->wHour = (ushort)((value / 3600) % 24);
         }
         else
         {
-            *(ushort*)((nint)st + 14) = 0;
+            st->wMilliseconds = 0;
             minutes = value / 60;
-            *(ushort*)((nint)st + 12) = (ushort)((int)value - (int)minutes * 60);
-            *(ushort*)((nint)st + 10) = (ushort)(minutes % 60);
-            *(ushort*)((nint)st + 8) = (ushort)((value / 3600) % 24);
+            st->wSecond = (ushort)((int)value - (int)minutes * 60);
+            st->wMinute = (ushort)(minutes % 60);
+            st->wHour = (ushort)((value / 3600) % 24);
 
-            *(ushort*)st = 1970;
-            *(ushort*)((nint)st + 2) = 1;
-            *(ushort*)((nint)st + 6) = 1;
-            *(ushort*)((nint)st + 4)
+            st->wYear = 1970;
+            st->wMonth = 1;
+            st->wDay = 1;
+            st->wDayOfWeek
               = (ushort)((((ushort)((value / 86400) % 7) + 4) % 7));
 
             uint period;
@@ -310,7 +309,7 @@ internal partial class Module1
             {
                 years = (value / 31536000);
                 ushort firstYear = (ushort)((ushort)years + 1970);
-                *(ushort*)st = firstYear;
+                st->wYear = firstYear;
                 value = value - years * 31536000;
                 if (value >= 2678400)
                 {
@@ -320,24 +319,24 @@ internal partial class Module1
                     // dates from March onward.
                     if (value < 5097600 || (firstYear % 4) == 0 && value < 5184000)
                     {
-                        *(ushort*)((nint)st + 2) = 2;
+                        st->wMonth = 2;
                         value = value - 2678400;
                     }
                     else
                     {
-                        *(ushort*)((nint)st + 2) = 3;
+                        st->wMonth = 3;
                         value = value - 5097600;
                     }
                 }
                 else
                 {
-                    *(ushort*)((nint)st + 2) = 1;
+                    st->wMonth = 1;
                 }
             }
             else
             {
-                *(ushort*)st = 1972;
-                *(ushort*)((nint)st + 2) = 3;
+                st->wYear = 1972;
+                st->wMonth = 3;
                 value = value - 68256000;
                 // 126230400 s is 1461 days, which is 4 years with one leap day.
                 period = 126230400;
@@ -346,8 +345,8 @@ internal partial class Module1
                     do
                     {
                         value = value - period;
-                        year = (ushort)(*(ushort*)st + 4);
-                        *(ushort*)st = year;
+                        year = (ushort)(st->wYear + 4);
+                        st->wYear = year;
                         int nextPeriod;
                         // The block that starts in March 2096 ends in February 2100, which has no
                         // leap day. It is 1460 days, or 126144000 s. Later blocks go back to 1461
@@ -391,7 +390,7 @@ internal partial class Module1
                     years = (uint)yearCount;
                 }
 
-                *(ushort*)st = (ushort)(*(ushort*)st + (int)years);
+                st->wYear = (ushort)(st->wYear + (int)years);
                 value = value - years * 31536000;
             }
 
@@ -399,8 +398,8 @@ internal partial class Module1
             // next calendar year, so the year is bumped.
             if (value >= 29116800)
             {
-                *(ushort*)st = (ushort)(*(ushort*)st + 1);
-                *(ushort*)((nint)st + 2) = 2;
+                st->wYear = (ushort)(st->wYear + 1);
+                st->wMonth = 2;
                 value = value - 29116800;
             }
 
@@ -408,8 +407,8 @@ internal partial class Module1
             // checks run from the latest month down because each one subtracts its offset.
             if (value >= 26438400)
             {
-                *(ushort*)st = (ushort)(*(ushort*)st + 1);
-                *(ushort*)((nint)st + 2) = 1;
+                st->wYear = (ushort)(st->wYear + 1);
+                st->wMonth = 1;
                 value = value - 26438400;
             }
 
@@ -417,59 +416,59 @@ internal partial class Module1
             // 1 to the start of its month.
             if (value >= 23760000)
             {
-                *(ushort*)((nint)st + 2) = 12;
+                st->wMonth = 12;
                 value = value - 23760000;
             }
 
             if (value >= 21168000)
             {
-                *(ushort*)((nint)st + 2) = 11;
+                st->wMonth = 11;
                 value = value - 21168000;
             }
 
             if (value >= 18489600)
             {
-                *(ushort*)((nint)st + 2) = 10;
+                st->wMonth = 10;
                 value = value - 18489600;
             }
 
             if (value >= 15897600)
             {
-                *(ushort*)((nint)st + 2) = 9;
+                st->wMonth = 9;
                 value = value - 15897600;
             }
 
             if (value >= 13219200)
             {
-                *(ushort*)((nint)st + 2) = 8;
+                st->wMonth = 8;
                 value = value - 13219200;
             }
 
             if (value >= 10540800)
             {
-                *(ushort*)((nint)st + 2) = 7;
+                st->wMonth = 7;
                 value = value - 10540800;
             }
 
             if (value >= 7948800)
             {
-                *(ushort*)((nint)st + 2) = 6;
+                st->wMonth = 6;
                 value = value - 7948800;
             }
 
             if (value >= 5270400)
             {
-                *(ushort*)((nint)st + 2) = 5;
+                st->wMonth = 5;
                 value = value - 5270400;
             }
 
             if (value >= 2678400)
             {
-                *(ushort*)((nint)st + 2) = 4;
+                st->wMonth = 4;
                 value = value - 2678400;
             }
 
-            *(ushort*)((nint)st + 6) = (ushort)((ushort)(value / 86400) + 1);
+            st->wDay = (ushort)((ushort)(value / 86400) + 1);
         }
     }
 
@@ -813,7 +812,7 @@ internal partial class Module1
                         quotes = quotes + 1;
                     }
 
-                    position = (sbyte*)((nint)position + 1);
+                    position++;
                 }
                 else
                 {
@@ -867,7 +866,7 @@ internal partial class Module1
                     }
                 }
 
-                position = (sbyte*)((nint)position + 1);
+                position++;
             }
         }
 
@@ -987,18 +986,18 @@ internal partial class Module1
                 {
                     do
                     {
-                        end = (sbyte*)((nint)end + 1);
+                        end++;
                     }
                     while (*end != 0);
                 }
 
-                length = (uint)((nint)end - (nint)Number);
+                length = (uint)(end - Number);
                 if (length != 0)
                 {
                     position = (int)length - 1;
                     while (true)
                     {
-                        int ch = *(sbyte*)((nint)Number + position);
+                        int ch = Number[position];
 
                         if (ch == 0)
                         {
@@ -1007,19 +1006,19 @@ internal partial class Module1
 
                         if (ch == 46)
                         {
-                            *(sbyte*)((nint)Number + position) = 0;
+                            Number[position] = 0;
                             break;
                         }
 
                         // This stops at the first non-zero digit, or before removing the zero
                         // right after the '.'.
                         if (ch != 48 || position == 0 ||
-                            *(sbyte*)((nint)Number + position - 1) == 46)
+                            Number[position - 1] == 46)
                         {
                             break;
                         }
 
-                        *(sbyte*)((nint)Number + position) = 0;
+                        Number[position] = 0;
                         position = position - 1;
                     }
                 }
@@ -1038,13 +1037,13 @@ internal partial class Module1
         position = strchr(Number, 46);
         if (position != null)
         {
-            position = (sbyte*)((nint)position + 1);
+            position++;
             if (*position != 0)
             {
                 do
                 {
                     places = places + 1;
-                    position = (sbyte*)((nint)position + 1);
+                    position++;
                 }
                 while (*position != 0);
             }
@@ -1333,7 +1332,7 @@ internal partial class Module1
         index = 0;
         while (index < GetStringLength(String))
         {
-            if (*(sbyte*)(index + (nint)String) != 32)
+            if (String[index] != 32)
             {
                 return 0;
             }
@@ -1555,7 +1554,7 @@ internal partial class Module1
                 // When the most significant byte comes first, writing starts at the last byte and
                 // moves toward the start, so the last character of Source still lands in the
                 // lowest-order nibble.
-                output = (sbyte*)((nint)Destination + Length - 1);
+                output = Destination + Length - 1;
             }
 
             int digits = 0;
@@ -1571,13 +1570,13 @@ internal partial class Module1
                 {
                     if (nibble == 1)
                     {
-                        if (IsDigitChar((byte)*(sbyte*)((nint)Source + position)) != 0)
+                        if (IsDigitChar((byte)Source[position]) != 0)
                         {
-                            packed = (byte)((uint)((*(sbyte*)((nint)Source + position) - 48) * 16) ^ packed & 15u);
+                            packed = (byte)((uint)((Source[position] - 48) * 16) ^ packed & 15u);
                         }
                         else
                         {
-                            ch = *(sbyte*)((nint)Source + position);
+                            ch = Source[position];
                             if (ch == 46)
                             {
                                 packed = (byte)(packed & 15 | 208);
@@ -1593,13 +1592,13 @@ internal partial class Module1
                         }
                     }
                 }
-                else if (IsDigitChar((byte)*(sbyte*)((nint)Source + position)) != 0)
+                else if (IsDigitChar((byte)Source[position]) != 0)
                 {
-                    packed = (byte)((uint)(*(sbyte*)((nint)Source + position) - 48) | packed & 240u);
+                    packed = (byte)((uint)(Source[position] - 48) | packed & 240u);
                 }
                 else
                 {
-                    ch = *(sbyte*)((nint)Source + position);
+                    ch = Source[position];
                     if (ch == 46)
                     {
                         packed = (byte)(packed & 240 | 13);
@@ -1623,11 +1622,11 @@ internal partial class Module1
                     *output = (sbyte)packed;
                     if (LSBFirst != 0)
                     {
-                        output = (sbyte*)((nint)output + 1);
+                        output++;
                     }
                     else
                     {
-                        output = (sbyte*)((nint)output - 1);
+                        output--;
                     }
 
                     packed = 0;
@@ -1649,11 +1648,11 @@ internal partial class Module1
                         *output = (sbyte)packed;
                         if (LSBFirst != 0)
                         {
-                            output = (sbyte*)((nint)output + 1);
+                            output++;
                         }
                         else
                         {
-                            output = (sbyte*)((nint)output - 1);
+                            output--;
                         }
                     }
 
@@ -1695,17 +1694,17 @@ internal partial class Module1
 
         if (Bytes >= 3)
         {
-            value = (byte)(*(sbyte*)(offset + (nint)Buffer)) * 65536u + value;
+            value = (byte)(Buffer[offset]) * 65536u + value;
             offset = offset + 1;
         }
 
         if (Bytes >= 2)
         {
-            value = (byte)(*(sbyte*)(offset + (nint)Buffer)) * 256u + value;
+            value = (byte)(Buffer[offset]) * 256u + value;
             offset = offset + 1;
         }
 
-        value = (byte)(*(sbyte*)(offset + (nint)Buffer)) + value;
+        value = (byte)(Buffer[offset]) + value;
         return value;
     }
 

@@ -326,18 +326,18 @@ internal partial class Module1
         } while (j > 0);
         return;
     }
-    internal static unsafe ModuleInfo* GetModuleInfo(std.lu* holder)
+    internal static unsafe ModuleInfo* GetModuleInfo(std.unique_ptr<ModuleInfo>* holder)
     {
         return *(ModuleInfo**)holder;
     }
-    internal static unsafe void FreeModuleInfo(std.lu* holder)
+    internal static unsafe void FreeModuleInfo(std.unique_ptr<ModuleInfo>* holder)
     {
         ModuleInfo* _Ptr = *(ModuleInfo**)holder;
         if (_Ptr != null)
             delete((nint)_Ptr, 25836u);
         return;
     }
-    internal static unsafe std.lu* SetModuleInfo(std.lu* holder, ModuleInfo* _Ptr)
+    internal static unsafe std.unique_ptr<ModuleInfo>* SetModuleInfo(std.unique_ptr<ModuleInfo>* holder, ModuleInfo* _Ptr)
     {
         *(ModuleInfo**)holder = _Ptr;
         return holder;
@@ -544,7 +544,7 @@ internal partial class Module1
             }
         return 0;
     }
-    internal static unsafe void FreeTextBuffer(std.nd* holder)
+    internal static unsafe void FreeTextBuffer(std.unique_ptr<sbyte>* holder)
     {
         sbyte* _Ptr = *(sbyte**)holder;
         if (_Ptr != null)
@@ -652,14 +652,14 @@ internal partial class Module1
             uint baudRateScalar;
             // The ratio of the two fields gives a scalar used for extra delay. If the divisor is
             // zero, the ratio falls back to 15, the level at which no extra time is added.
-            if (*(uint*)((nint)DevicePtr + 748) != 0)
-                baudRateScalar = *(uint*)((nint)DevicePtr + 744) / *(uint*)((nint)DevicePtr + 748);
+            if (DevicePtr->BaudRateDivisor != 0)
+                baudRateScalar = DevicePtr->BaudRateNumerator / DevicePtr->BaudRateDivisor;
             else
                 baudRateScalar = 15;
-            ushort modbusGroup = *(ushort*)((nint)DevicePtr + 2028);
-            SiteStruct* siteInfo = *(SiteStruct**)((nint)DevicePtr + 2720);
-            ushort modbusSlaveID = *(ushort*)((nint)siteInfo + 666);
-            uint commBaud = *(uint*)((nint)siteInfo + 676);
+            ushort modbusGroup = DevicePtr->ModbusGroup;
+            SiteStruct* siteInfo = DevicePtr->pSite;
+            ushort modbusSlaveID = siteInfo->ModbusSlaveID;
+            uint commBaud = siteInfo->CommBaud;
             uint @base;
             // The base rate comes from the site baud rate. Unlisted rates use 640.
             switch (commBaud)
@@ -692,7 +692,7 @@ internal partial class Module1
                     @base = 640;
                     break;
             }
-            switch (*(ushort*)((nint)DevicePtr + 76))
+            switch (DevicePtr->DeviceCode)
             {
                 case 6:
                 case 15:
@@ -859,7 +859,7 @@ internal partial class Module1
         terminalThread = ResetThread(terminalThread);
         _endthread();
     }
-    internal static unsafe void FreeLargeBuffer(std.nu* holder)
+    internal static unsafe void FreeLargeBuffer(std.unique_ptr<sbyte>* holder)
     {
         sbyte* _Ptr = *(sbyte**)holder;
         if (_Ptr != null)
@@ -1070,26 +1070,26 @@ internal partial class Module1
             case 9:
             case 10:
             case 13:
-                if (tempPtr != null && *(int*)((nint)tempPtr + 340) != 0)
+                if (tempPtr != null && tempPtr->LogPresent != 0)
                 {
                     // The low 4 bits are masked off before matching the flash size. The delete
                     // time grows linearly with the parsed log size plus 100. Results below 1500
                     // are reported as 0, as are unlisted sizes.
-                    flashsize = *(ushort*)((nint)tempPtr + 2) & 65520;
+                    flashsize = tempPtr->FlashInfo & 65520;
                     switch (flashsize)
                     {
                         case 2096:
                         case 2048:
                         case 2064:
                         case 2080:
-                            result = atoul(*(nint*)((nint)tempPtr + 332)) * 88u / 10240 + 100;
+                            result = atoul((nint)tempPtr->LogSize) * 88u / 10240 + 100;
                             break;
                         case 2176:
                         case 2192:
-                            result = atoul(*(nint*)((nint)tempPtr + 332)) * 8096u / 10240 + 100;
+                            result = atoul((nint)tempPtr->LogSize) * 8096u / 10240 + 100;
                             break;
                         case 2944:
-                            result = atoul(*(nint*)((nint)tempPtr + 332)) * 26u / 10240 + 100;
+                            result = atoul((nint)tempPtr->LogSize) * 26u / 10240 + 100;
                             break;
                     }
                     if (result >= 1500)

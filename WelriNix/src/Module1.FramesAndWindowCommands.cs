@@ -509,7 +509,7 @@ internal unsafe partial class Module1
                 {
                     return 0;
                 }
-                pService = (ServiceStruct*)pService->pNext;
+                pService = pService->pNext;
             }
 
             var pSite = pPC->pSite;
@@ -523,9 +523,9 @@ internal unsafe partial class Module1
                 {
                     return 0;
                 }
-                pSite = (SiteStruct*)pSite->pNext;
+                pSite = pSite->pNext;
             }
-            pPC = (PCStruct*)pPC->pNext;
+            pPC = pPC->pNext;
         }
         return 1;
     }
@@ -539,7 +539,7 @@ internal unsafe partial class Module1
         }
         // 0x5c is a backslash; if the path has no backslash, the result is null rather than the
         // whole name.
-        if ((poiDest = uhj(FullPathName, 0x5c)) != null)
+        if ((poiDest = strrchr(FullPathName, 0x5c)) != null)
         {
             return poiDest + 1;
         }
@@ -907,9 +907,7 @@ internal unsafe partial class Module1
             case 2:
             case 3:
                 count = 2;
-                // These fields are read at fixed byte offsets 678 and 676 inside DI, which ties
-                // the code to that layout.
-                int MappedIO_1 = *(ushort*)((byte*)DI + 678);
+                int MappedIO_1 = DI->IOModule1;
                 switch (MappedIO_1)
                 {
                     case 2:
@@ -921,7 +919,7 @@ internal unsafe partial class Module1
                         break;
 
                 }
-                int MappedIO_2 = (ushort)*(int*)((byte*)DI + 676);
+                int MappedIO_2 = DI->IOModule2;
                 switch (MappedIO_2)
                 {
                     case 2:

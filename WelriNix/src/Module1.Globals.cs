@@ -56,7 +56,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>The last c in the string; null when there is none.</summary>
-    internal static sbyte* uhj(sbyte* String, int c)
+    internal static sbyte* strrchr(sbyte* String, int c)
     {
         sbyte* last = null;
         for (; *String != 0; String++)

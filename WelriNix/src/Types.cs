@@ -9,7 +9,7 @@ namespace WelriNix
     internal struct HDC__ { }
     internal struct _TREEITEM { }
 
-    /// <summary>Windows' SYSTEMTIME layout, which DosFromUnix writes by offset.</summary>
+    /// <summary>Windows' SYSTEMTIME layout, which DosFromUnix fills.</summary>
     internal struct _SYSTEMTIME
     {
         public ushort wYear, wMonth, wDayOfWeek, wDay, wHour, wMinute, wSecond, wMilliseconds;
@@ -83,8 +83,6 @@ namespace WelriNix
 
 namespace std
 {
-    // Holders of one owned pointer each.
-    internal unsafe struct lu { public void* _Ptr; }
-    internal unsafe struct nd { public void* _Ptr; }
-    internal unsafe struct nu { public void* _Ptr; }
+    // Holder of one owned pointer.
+    internal unsafe struct unique_ptr<T> where T : unmanaged { public T* _Ptr; }
 }
