@@ -567,11 +567,10 @@ internal partial class Module1
         UpdateButton(40008u, (GetMenuState(menu, 40008u, 0u) & 1u) == 0u ? 4u : 0x10u);
         UpdateButton(40103u, (GetMenuState(menu, 40103u, 0u) & 1u) == 0u ? 4u : 0x10u);
         UpdateButton(40108u, (GetMenuState(menu, 40108u, 0u) & 1u) == 0u ? 4u : 0x10u);
-        int viewby = ViewBy;
 
         // Only the button for the current ViewBy gets value 5, which adds 1 to the base 4; the
         // other two get 4. ViewType is handled the same way for its two buttons.
-        switch (viewby)
+        switch (ViewBy)
         {
             case 0:
                 UpdateButton(40203u, 5u);
@@ -589,8 +588,7 @@ internal partial class Module1
                 UpdateButton(40204u, 4u);
                 break;
         }
-        int viewtype = ViewType;
-        switch (viewtype)
+        switch (ViewType)
         {
             case 0:
                 UpdateButton(40206u, 5u);
@@ -830,7 +828,7 @@ internal partial class Module1
     {
         int i;
         ushort Param;
-        int iCount = SendMessageA(hList, 4100u, 0u, 0);
+        int iCount = SendMessageA(hList, LVM_GETITEMCOUNT, 0u, 0);
         i = 0;
         if (0 < iCount)
         {
@@ -978,10 +976,8 @@ internal partial class Module1
             // The submenu whose first item is 40203 is the view menu. The last one found wins.
             do
             {
-                int num = iMenu;
                 if (GetMenuItemID(GetSubMenu(GetMenu(hwnd), i), 0) == 40203u)
-                    num = i;
-                iMenu = num;
+                    iMenu = i;
                 i++;
             } while (i < iMenuCount);
 

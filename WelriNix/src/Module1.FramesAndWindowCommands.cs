@@ -474,16 +474,15 @@ internal unsafe partial class Module1
     internal static void UpdateAllRights(HWND__* hTreeCtrl, _TREEITEM* hti)
     {
         UpdateSecurityRight(hTreeCtrl, hti);
-        // 0x110A is TVM_GETNEXTITEM. Code 4 (TVGN_CHILD) gets the first child and code 1
-        // (TVGN_NEXT) the next sibling, so the whole subtree is updated depth-first, with
-        // recursion as deep as the tree.
-        var hItem = (_TREEITEM*)SendMessageA(hTreeCtrl, 0x110A, 4, (int)hti);
+        // TVGN_CHILD gets the first child and TVGN_NEXT the next sibling, so the whole subtree is
+        // updated depth-first, with recursion as deep as the tree.
+        var hItem = (_TREEITEM*)SendMessageA(hTreeCtrl, TVM_GETNEXTITEM, TVGN_CHILD, (int)hti);
         if (hItem != null)
         {
             do
             {
                 UpdateAllRights(hTreeCtrl, hItem);
-                hItem = (_TREEITEM*)SendMessageA(hTreeCtrl, 0x110A, 1, (int)hItem);
+                hItem = (_TREEITEM*)SendMessageA(hTreeCtrl, TVM_GETNEXTITEM, TVGN_NEXT, (int)hItem);
             } while (hItem != null);
         }
     }
