@@ -299,7 +299,7 @@ internal partial class Module1
         {
             // This reads the character at the same offset in Buffer as i has in String. Exactly
             // three characters are copied.
-            ch = *(sbyte*)((nint)Buffer - (nint)String + i);
+            ch = Buffer[i - String];
             // Characters 58 and 59 become spaces, 63 becomes '+' and 64 becomes '-'. Other
             // characters in 48..90 are kept, and everything else becomes a space.
             switch (ch - 58)

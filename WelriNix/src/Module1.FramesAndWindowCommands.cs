@@ -119,7 +119,7 @@ internal unsafe partial class Module1
         {
             if ((CRC & 1) == 0)
             {
-                CRC = (ushort)((uint)CRC >> 1);
+                CRC = (ushort)(CRC >> 1);
                 if ((b & 1) != 0)
                 {
                     CRC = (ushort)(CRC | 0x8000);
@@ -127,7 +127,7 @@ internal unsafe partial class Module1
             }
             else
             {
-                CRC = (ushort)((uint)CRC >> 1);
+                CRC = (ushort)(CRC >> 1);
                 if ((b & 1) != 0)
                 {
                     CRC = (ushort)(CRC | 0x8000);
@@ -136,7 +136,7 @@ internal unsafe partial class Module1
                 // bit shifted out was 1.
                 CRC = (ushort)(CRC ^ 0x8408);
             }
-            b = (byte)((uint)b >> 1);
+            b = (byte)(b >> 1);
             d = (byte)(d - 1);
         } while (d > 0);
 
